@@ -1,0 +1,13 @@
+using BelteLix.Classes;
+
+namespace BelteLix.Persistence
+{
+    /// <summary>
+    /// Returns the platform OS version as an integer.
+    /// </summary>
+    public interface IOsVersion
+    {
+        int GetOsVersion();
+    }
+
+}
