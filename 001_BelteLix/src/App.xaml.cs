@@ -6,6 +6,7 @@ using System;
 using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Device = Xamarin.Forms.Device;
 
 namespace BelteLix
 {
@@ -55,6 +56,7 @@ namespace BelteLix
         public App()
         {
             InitializeComponent();
+            new DatabaseManager().CreateTables();
 
             // A configured app opens the drawer page; otherwise the login page is shown inside a
             // navigation page.

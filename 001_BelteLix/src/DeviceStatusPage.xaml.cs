@@ -165,7 +165,7 @@ namespace BelteLix
 			StatusContainer.FirmwareVersion = devices [0].DeviceFirmwareVersion;
 			StatusContainer.ConnectionStatus = devices [0].DeviceConnectionStatus;
 			// Any antenna value other than internal is shown as "External".
-			if (devices [0].DeviceAntennaSelection == ANTENNA_TYPE.INTERNAL_ANTENNA) {
+			if (devices [0].DeviceAntennaSelection == Classes.Device.AntennaSelection.ANTENNA_SELECTION_INTERNAL) {
 				StatusContainer.AntennaSelection = "Internal";
 			} else {
 				StatusContainer.AntennaSelection = "External";
@@ -175,10 +175,6 @@ namespace BelteLix
 			StatusContainer.AirtimeString = devices [0].DeviceAirtime;
 			StatusContainer.AirtimeLastUpdated = devices [0].DeviceAirtimeLastUpdated;
 			StatusContainer.DevicePhoneNumber = devices [0].DevicePhoneNumber;
-		}
-
-		private void Airtime_Button_Clicked (object sender, MR.Gestures.TapEventArgs e)
-		{
 		}
 
 	}

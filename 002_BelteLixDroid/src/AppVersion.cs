@@ -1,4 +1,7 @@
+using BelteLix.Droid;
 using Xamarin.Forms;
+
+[assembly: Dependency(typeof(AppVersion))]
 
 namespace BelteLix.Droid
 {

@@ -5,6 +5,7 @@ using Android.Media;
 using BelteLix;
 using BelteLix.Droid;
 using Xamarin.Forms;
+using Application = Android.App.Application;
 
 [assembly: Dependency(typeof(LocalNotificationDroid))]
 

@@ -1,6 +1,9 @@
 using SQLite;
 using System.IO;
+using BelteLix.Droid;
 using Xamarin.Forms;
+
+[assembly: Dependency(typeof(SQLiteDb))]
 
 namespace BelteLix.Droid
 {

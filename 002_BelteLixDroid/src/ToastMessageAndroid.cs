@@ -2,6 +2,8 @@ using BelteLix;
 using BelteLix.Droid;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(ToastMessageAndroid))]
+
 
 namespace BelteLix.Droid
 {

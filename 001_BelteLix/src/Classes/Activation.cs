@@ -1,12 +1,16 @@
 using Xamarin.Forms;
 using SQLite;
-using BelteLix.Views;
 
 namespace BelteLix.Classes {
     /// <summary>
     /// Local SQLite row for one device input, refreshed from downloaded configuration.
     /// </summary>
     public class Activation {
+        public const int IODIRECTION_OUTPUT = 0;
+        public const int IODIRECTION_INPUT = 1;
+        public const int ON = 1;
+        public const int OFF = 0;
+
         public Activation () {
             // Shown text until a real activation time is stored.
             ButtonLastActivated = "Last Activated: None";

@@ -3,6 +3,7 @@ using AndroidX.Core.App;
 using BelteLix.Droid.Persistence;
 using BelteLix.Persistence;
 using Xamarin.Forms;
+using Application = Android.App.Application;
 
 [assembly: Dependency(typeof(ClearNotf))]
 namespace BelteLix.Droid.Persistence

@@ -11,7 +11,7 @@ using Java.IO;
 using System.Threading.Tasks;
 using BelteLix.Droid.Persistence;
 using BelteLix.Persistence;
-using ToneSelectionPage;
+using ToneContainer = BelteLix.ToneSelectionPage.ToneContainer;
 using System.Collections.ObjectModel;
 
 [assembly: Dependency(typeof(CustomNotification))]

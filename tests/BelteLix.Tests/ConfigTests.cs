@@ -1,0 +1,58 @@
+using System.Linq;
+using Xunit;
+
+namespace BelteLix.Tests
+{
+    public class ConfigTests
+    {
+        static void RefreshPermissions(Phone phone)
+        {
+            phone.Alerts.Clear();
+            phone.Main(() => Phone.Activate(Drawer.Detail(phone), "Refresh Permissions"));
+        }
+
+        [Fact]
+        public void RefreshPermissionsFollowsTheGatewaysData()
+        {
+            using (var phone = new Phone())
+            {
+                phone.LaunchConfigured("27821234567");
+                RefreshPermissions(phone);
+                phone.WaitFor(() => phone.Alerts.Contains("Permissions updated: Please reselect your device"), "permissions updated");
+
+                var devices = phone.Devices();
+                Assert.Equal(new[] { "Front Gate", "Pump House" }, devices.Select(d => d.DeviceName));
+                Assert.Equal(new[] { "G-ULTRA 4G", "G-SPEAK ULTRA 2G" }, devices.Select(d => d.DeviceType));
+                Assert.Equal(new[] { 1, 0 }, devices.Select(d => d.DeviceAdmin));
+                Assert.Equal(6, phone.Activations().Count);
+                var gate = phone.Activations().Single(a => a.FK_DeviceId == 1001 && a.IONumber == 1);
+                Assert.Equal(("Gate", 0, "#FF228B22", "#FFD3D3D3", "gate_open.png"), (gate.IOName, gate.IODirection, gate.CustomOnStateColour, gate.CustomOffStateColour, gate.ImageCustomSource));
+                // An input's pastel green and grey are drawn as green and black text.
+                var gateStatus = phone.Activations().Single(a => a.FK_DeviceId == 1001 && a.IONumber == 3);
+                Assert.Equal((1, "#FF228B22", "#000000"), (gateStatus.IODirection, gateStatus.CustomOnStateColour, gateStatus.CustomOffStateColour));
+
+                lock (phone.Gateway.Data)
+                {
+                    var frontGate = phone.Gateway.Data.Devices[0];
+                    frontGate.DeviceName = "Main Gate";
+                    frontGate.IOs[0].IOName = "Main Gate";
+                    frontGate.IOs[0].ButtonImageId = 9;
+                    frontGate.IOs.RemoveAt(3);
+                    phone.Gateway.Data.Devices[1].AppNumbers.RemoveAll(n => n.Number == "27821234567");
+                }
+                RefreshPermissions(phone);
+                phone.WaitFor(() => phone.Alerts.Count == 1, "permissions updated again");
+                Assert.Equal("Main Gate", phone.Devices().Single().DeviceName);
+                Assert.Equal(new[] { 1, 2, 3 }, phone.Activations().Select(a => a.IONumber));
+                gate = phone.Activations().First();
+                Assert.Equal(("Main Gate", "Main Gate", "gate_lock.png"), (gate.IOName, gate.IOCustomName, gate.ImageCustomSource));
+
+                phone.Main(() => phone.App.AppPhoneNumber = "27829999999");
+                RefreshPermissions(phone);
+                phone.WaitFor(() => phone.Output.Contains("[toast] No configs available for this number"), "the refusal toasted");
+                Assert.Empty(phone.Devices());
+                Assert.Empty(phone.Activations());
+            }
+        }
+    }
+}
