@@ -177,7 +177,7 @@ namespace BelteLix.Gateway
             PlayerIds[phone] = playerId;
             var devices = Data.Devices.Where(d => (deviceId == -1 || d.DeviceId == deviceId) && Access(d, phone) != null).ToList();
             if (devices.Count == 0)
-                return "No Buttons for this number";
+                return Error("No Buttons for this number");
             return JsonSerializer.Serialize(new
             {
                 DeviceCount = devices.Count,
@@ -205,7 +205,7 @@ namespace BelteLix.Gateway
                 return device.Online ? "Balance Request Queued" : "Device is Offline";
             }
             if (Access(device, phone) == null)
-                return "Status not available";
+                return Error("Status not available");
             return JsonSerializer.Serialize(new
             {
                 device.Voltage,
@@ -221,7 +221,10 @@ namespace BelteLix.Gateway
             }, Json);
         }
 
-        string IOStates(GatewayDevice device) => device.Online ? JsonSerializer.Serialize(States(device), Json) : "Device is Offline";
+        string IOStates(GatewayDevice device) => device.Online ? JsonSerializer.Serialize(States(device), Json) : Error("Device is Offline");
+
+        /// <summary>Where the app waits for JSON, a refusal comes as a JSON object with its message.</summary>
+        static string Error(string message) => JsonSerializer.Serialize(new { Message = message }, Json);
 
         string Favourites(string phone, IEnumerable<GatewayDevice> devices)
         {

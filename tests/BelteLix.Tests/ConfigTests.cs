@@ -5,19 +5,13 @@ namespace BelteLix.Tests
 {
     public class ConfigTests
     {
-        static void RefreshPermissions(Phone phone)
-        {
-            phone.Alerts.Clear();
-            phone.Main(() => Phone.Activate(Drawer.Detail(phone), "Refresh Permissions"));
-        }
-
         [Fact]
         public void RefreshPermissionsFollowsTheGatewaysData()
         {
             using (var phone = new Phone())
             {
                 phone.LaunchConfigured("27821234567");
-                RefreshPermissions(phone);
+                Drawer.RefreshPermissions(phone);
                 phone.WaitFor(() => phone.Alerts.Contains("Permissions updated: Please reselect your device"), "permissions updated");
 
                 var devices = phone.Devices();
@@ -40,7 +34,7 @@ namespace BelteLix.Tests
                     frontGate.IOs.RemoveAt(3);
                     phone.Gateway.Data.Devices[1].AppNumbers.RemoveAll(n => n.Number == "27821234567");
                 }
-                RefreshPermissions(phone);
+                Drawer.RefreshPermissions(phone);
                 phone.WaitFor(() => phone.Alerts.Count == 1, "permissions updated again");
                 Assert.Equal("Main Gate", phone.Devices().Single().DeviceName);
                 Assert.Equal(new[] { 1, 2, 3 }, phone.Activations().Select(a => a.IONumber));
@@ -48,7 +42,7 @@ namespace BelteLix.Tests
                 Assert.Equal(("Main Gate", "Main Gate", "gate_lock.png"), (gate.IOName, gate.IOCustomName, gate.ImageCustomSource));
 
                 phone.Main(() => phone.App.AppPhoneNumber = "27829999999");
-                RefreshPermissions(phone);
+                Drawer.RefreshPermissions(phone);
                 phone.WaitFor(() => phone.Output.Contains("[toast] No configs available for this number"), "the refusal toasted");
                 Assert.Empty(phone.Devices());
                 Assert.Empty(phone.Activations());

@@ -177,7 +177,14 @@ namespace BelteLix.Tests
             Close();
             Gateway.Dispose();
             Environment.SetEnvironmentVariable("BELTELIX_GATEWAY_URL", null);
-            Directory.Delete(dataFolder, true);
+            try
+            {
+                Directory.Delete(dataFolder, true);
+            }
+            catch (IOException)
+            {
+                // The app may still be saving its properties as it goes.
+            }
         }
 
         sealed class Tee : TextWriter
