@@ -56,7 +56,9 @@ namespace BelteLix
         public App()
         {
             InitializeComponent();
-            new DatabaseManager().CreateTables();
+            var dbManager = new DatabaseManager();
+            dbManager.CreateTables();
+            dbManager.AddPersistentSetting(new PersistentSettings { SettingIdentifier = DatabaseManager.SETTINGS_IDENTIFIER_REFRESH_CONFIG_REQUIRED });
 
             // A configured app opens the drawer page; otherwise the login page is shown inside a
             // navigation page.
@@ -128,6 +130,23 @@ namespace BelteLix
             (Current as App).AppMsgCount = 0;
             // The counter and shown notifications are reset on both start and resume.
             DependencyService.Get<IClearNotf>().ClearAllNot();
+            RefreshConfigsIfRequired();
+        }
+
+        /// <summary>
+        /// A CONFIG push that arrived while the app was closed leaves the refresh flag set; the
+        /// next start or resume of a configured app clears it and downloads the configs.
+        /// </summary>
+        void RefreshConfigsIfRequired()
+        {
+            var dbManager = new DatabaseManager();
+            var refreshRequired = dbManager.GetPersistentSettings(DatabaseManager.SETTINGS_IDENTIFIER_REFRESH_CONFIG_REQUIRED);
+            if (IsAppConfigured && refreshRequired.Any() && refreshRequired[0].BooleanField)
+            {
+                refreshRequired[0].BooleanField = false;
+                dbManager.UpdatePersistentSetting(refreshRequired[0]);
+                commsManager.RequestConfigsFromServer();
+            }
         }
 
         protected override void OnSleep()
@@ -140,6 +159,7 @@ namespace BelteLix
         {
             (Current as App).AppMsgCount = 0;
             DependencyService.Get<IClearNotf>().ClearAllNot();
+            RefreshConfigsIfRequired();
         }
         /// <summary>
         /// Each setting below returns a default when its key is absent. A stored value of another

@@ -82,8 +82,11 @@ namespace Android.Speech.Tts
         Add = 1
     }
 
+    /// <summary>The engine speaks once it is ready; before that, nothing is heard.</summary>
     public class TextToSpeech : Java.Lang.Object
     {
+        bool ready;
+
         public interface IOnInitListener
         {
             void OnInit(OperationResult status);
@@ -92,7 +95,11 @@ namespace Android.Speech.Tts
         /// <summary>The engine is ready once the main thread gets to it, and then says so.</summary>
         public TextToSpeech(Context context, IOnInitListener listener)
         {
-            new Handler(Looper.MainLooper).Post(() => listener.OnInit(OperationResult.Success));
+            new Handler(Looper.MainLooper).Post(() =>
+            {
+                ready = true;
+                listener.OnInit(OperationResult.Success);
+            });
         }
 
         public int SetSpeechRate(float speechRate) => 0;
@@ -101,12 +108,16 @@ namespace Android.Speech.Tts
 
         public int Speak(string text, QueueMode queueMode, Bundle @params, string utteranceId)
         {
+            if (!ready)
+                return -1;
             Console.WriteLine("[speech] " + text);
             return 0;
         }
 
         public int Speak(string text, QueueMode queueMode, System.Collections.Generic.IDictionary<string, string> @params)
         {
+            if (!ready)
+                return -1;
             Console.WriteLine("[speech] " + text);
             return 0;
         }

@@ -98,7 +98,7 @@ namespace BelteLix.Tests
             Relaunch();
         }
 
-        void Close() => Main(() =>
+        public void Close() => Main(() =>
         {
             Activity.PerformPause();
             Activity.PerformStop();
