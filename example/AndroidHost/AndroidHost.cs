@@ -2,7 +2,9 @@
 // folder), launches the MainLauncher activity, passes on the person's touches and typing, shows
 // the alerts and action sheets the app sends on the console and takes the typed answers, and
 // ends when the app finishes or input ends.
-//   tap TEXT    taps the button, toolbar item, list row or tappable row showing TEXT
+//   tap TEXT    taps the button, toolbar item, tab (title or icon), list row or tappable view
+//               showing TEXT
+//   long TEXT   long-presses the output or input showing TEXT
 //   type TEXT   types TEXT into the page's entry
 //   back        the back button
 // Any other line answers the dialog or prompt that is waiting.
@@ -67,69 +69,76 @@ class AndroidHost
 
     static void Touch(string command)
     {
-        var page = Shown(Xamarin.Forms.Application.Current.MainPage);
+        var root = Xamarin.Forms.Application.Current.MainPage;
+        var pages = Pages(root.Navigation.ModalStack.LastOrDefault() ?? root).ToList();
         string text = command.Contains(' ') ? command.Substring(command.IndexOf(' ') + 1) : "";
         if (command == "back")
-            page.Navigation.PopAsync();
+            pages.Last().Navigation.PopAsync();
         else if (command.StartsWith("type "))
-            Views(page).OfType<Entry>().First().Text = text;
-        else if (command.StartsWith("tap "))
-            Tap(page, text);
-        else
-            Console.WriteLine("[host] nothing is waiting for an answer; try tap TEXT, type TEXT or back");
+            pages.SelectMany(Views).OfType<Entry>().First().Text = text;
+        else if (!(command.StartsWith("tap ") || command.StartsWith("long ")) || !Tap(pages, text, command.StartsWith("long ")))
+            Console.WriteLine("[host] nothing takes " + command + "; try tap TEXT, long TEXT, type TEXT or back");
     }
 
-    static void Tap(Page page, string text)
+    static bool Tap(List<Page> pages, string text, bool longPress)
     {
-        var toolbarItem = Pages(Xamarin.Forms.Application.Current.MainPage).SelectMany(p => p.ToolbarItems).FirstOrDefault(t => t.Text == text);
+        var toolbarItem = pages.SelectMany(p => p.ToolbarItems).FirstOrDefault(t => t.Text == text);
+        var tab = pages.OfType<TabbedPage>().SelectMany(t => t.Children).FirstOrDefault(p => p.Title == text || (p.IconImageSource as FileImageSource)?.File == text);
         if (toolbarItem != null)
-        {
             ((IMenuItemController)toolbarItem).Activate();
-            return;
-        }
-        foreach (var view in Views(page))
+        else if (tab != null)
+            ((TabbedPage)tab.Parent).CurrentPage = tab;
+        else
         {
-            if (view is Button button && button.Text == text)
-                ((IButtonController)button).SendClicked();
-            else if (view is ListView list && list.ItemsSource != null)
+            foreach (var view in pages.SelectMany(Views))
             {
-                var item = list.ItemsSource.Cast<object>().FirstOrDefault(i => Describe(i) == text);
-                if (item == null)
+                if (view is Button button && button.Text == text)
+                    ((IButtonController)button).SendClicked();
+                else if (view is ListView list && list.ItemsSource != null && list.ItemsSource.Cast<object>().Any(i => Describe(i) == text))
+                    list.NotifyRowTapped(0, list.ItemsSource.Cast<object>().ToList().FindIndex(i => Describe(i) == text), null);
+                else if (view is Label label && label.Text == text)
+                    TapAncestor(label, longPress);
+                else
                     continue;
-                list.NotifyRowTapped(0, list.ItemsSource.Cast<object>().ToList().IndexOf(item), null);
+                return true;
             }
-            else if (view is Label label && label.Text == text)
-                foreach (var tappable in Ancestors(label))
-                    foreach (var tap in tappable.GestureRecognizers.OfType<TapGestureRecognizer>())
-                        tap.SendTapped(tappable);
-            else
-                continue;
-            return;
+            return false;
         }
-        Console.WriteLine("[host] nothing shows " + text);
+        return true;
+    }
+
+    /// <summary>The nearest view around the label that takes the touch.</summary>
+    static void TapAncestor(Element element, bool longPress)
+    {
+        for (; element != null; element = element.Parent)
+        {
+            if (element is MR.Gestures.AbsoluteLayout gestures)
+            {
+                if (longPress) gestures.RaiseLongPressing(); else gestures.RaiseTapping();
+                return;
+            }
+            if (element is MR.Gestures.StackLayout cell && longPress)
+            {
+                cell.RaiseLongPressing();
+                return;
+            }
+            var tap = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+            if (tap != null)
+            {
+                tap.SendTapped((View)element);
+                return;
+            }
+        }
     }
 
     static string Describe(object item) => (item.GetType().GetProperty("Title") ?? item.GetType().GetProperty("DeviceName") ?? item.GetType().GetProperty("ToneName"))?.GetValue(item)?.ToString() ?? item.ToString();
 
-    static IEnumerable<View> Ancestors(Element element)
-    {
-        for (; element != null; element = element.Parent)
-            if (element is View view)
-                yield return view;
-    }
-
-    /// <summary>The page in front: the modal on top, else the deepest current page.</summary>
-    static Page Shown(Page page)
-    {
-        var modal = page.Navigation.ModalStack.LastOrDefault();
-        return Pages(modal ?? page).Last();
-    }
-
+    /// <summary>The pages on the screen: a drawer's list and detail, a stack's or tabs' current page.</summary>
     static IEnumerable<Page> Pages(Page page)
     {
         yield return page;
-        var child = page is FlyoutPage flyout ? (flyout.IsPresented ? flyout.Flyout : flyout.Detail) : (page as IPageContainer<Page>)?.CurrentPage;
-        if (child != null)
+        var children = page is FlyoutPage flyout ? new[] { flyout.Flyout, flyout.Detail } : new[] { (page as IPageContainer<Page>)?.CurrentPage };
+        foreach (var child in children.Where(c => c != null))
             foreach (var shown in Pages(child))
                 yield return shown;
     }

@@ -48,5 +48,56 @@ namespace BelteLix.Tests
                 Assert.Empty(phone.Activations());
             }
         }
+
+        [Fact]
+        public void ARefreshKeepsCustomisationsUnlessTheGatewayChangesThem()
+        {
+            using (var phone = Drawer.WithDevices("27821234567"))
+            {
+                phone.Main(() =>
+                {
+                    var database = new Classes.DatabaseManager();
+                    foreach (var activation in database.GetActivations(FkDeviceIdOptional: 1001).Take(2))
+                    {
+                        activation.IOCustomName = "Mine";
+                        activation.CustomOnStateColour = "#000000";
+                        activation.ImageCustomSource = "siren.png";
+                        database.UpdateActivation(activation);
+                    }
+                });
+                lock (phone.Gateway.Data)
+                {
+                    var pedestrian = phone.Gateway.Data.Devices[0].IOs[1];
+                    pedestrian.IOName = "Side Gate";
+                    pedestrian.OnStateColour = 3;
+                    pedestrian.ButtonImageId = 7;
+                }
+                Drawer.RefreshPermissions(phone);
+                phone.WaitFor(() => phone.Alerts.Count == 1, "permissions updated");
+                var ios = phone.Activations().Where(a => a.FK_DeviceId == 1001).ToList();
+                Assert.Equal(("Mine", "#000000", "siren.png"), (ios[0].IOCustomName, ios[0].CustomOnStateColour, ios[0].ImageCustomSource));
+                Assert.Equal(("Side Gate", "#FF6495ED", "garage.png"), (ios[1].IOCustomName, ios[1].CustomOnStateColour, ios[1].ImageCustomSource));
+            }
+        }
+
+        [Fact]
+        public void ANewPermissionVersionRefreshesThatDevice()
+        {
+            using (var phone = Drawer.WithDevices("27821234567"))
+            {
+                lock (phone.Gateway.Data)
+                {
+                    phone.Gateway.Data.Devices[0].RefreshPermissionVersion = 5;
+                    phone.Gateway.Data.Devices[0].IOs[0].IOName = "Driveway";
+                    phone.Gateway.Data.Devices[1].DeviceName = "Not asked";
+                }
+                phone.Alerts.Clear();
+                Drawer.Choose(phone, "Front Gate");
+                phone.WaitFor(() => phone.Devices()[0].RefreshPermissionVersion == 5, "the device refreshed");
+                phone.WaitFor(() => phone.Alerts.Contains("Permissions updated: Please reselect your device"), "permissions updated");
+                Assert.Equal("Driveway", phone.Activations().First().IOName);
+                Assert.Equal("Pump House", phone.Devices()[1].DeviceName);
+            }
+        }
     }
 }

@@ -168,6 +168,7 @@ namespace BelteLix.Tests
                 phone.WaitFor(() => phone.Output.Contains("[toast] Input added to favourites"), "the input added");
 
                 Drawer.Choose(phone, "Favourites");
+                phone.WaitFor(() => OutputState(phone, "Main Gate") == "Off" && InputState(phone, "Beam").Text == "Clear", "the favourites poll");
                 phone.Main(() =>
                 {
                     Assert.Equal(new[] { "Main Gate" }, Phone.Find<Gestures.AbsoluteLayout>(Drawer.Tab<ActivationsPage>(phone)).Select(b => Phone.Find<Label>(b).First().Text));
@@ -261,17 +262,32 @@ namespace BelteLix.Tests
                 var tiles = phone.Main(() => Phone.Find<Gestures.AbsoluteLayout>(Drawer.Tab<CommandsPage>(phone)).ToList());
                 phone.Type("*100*01*1234#");
                 phone.Type("*100#");
-                foreach (var tile in tiles)
+                var sent = new[] { "REBOOT", "REBOOT.FORMAT", "NET", "BALANCE", "STATUS", "IO", "RECHARGE.*100*01*1234#", "RUNUSSD.*100#" };
+                foreach (var (tile, command) in tiles.Zip(sent))
                 {
                     phone.Main(() => tile.RaiseTapping());
-                    phone.Settle(150);
-                }
-                var sent = new[] { "REBOOT", "REBOOT.FORMAT", "NET", "BALANCE", "STATUS", "IO", "RECHARGE.*100*01*1234#", "RUNUSSD.*100#" };
-                foreach (var command in sent)
                     phone.WaitFor(() => phone.Count("[sms +27831110001] " + command) == 1, command);
+                }
 
                 Drawer.Choose(phone, "Pump House");
                 phone.Main(() => Assert.Equal("You can only send SMS commands if your access number is on an admin profile.", Phone.Find<Label>(Drawer.Tab<CommandsPage>(phone)).Single().Text));
+            }
+        }
+
+        [Fact]
+        public void StatesThatDoNotMatchTheIONumbersAskForARefreshOnce()
+        {
+            using (var phone = Drawer.WithDevices("27821234567"))
+            {
+                lock (phone.Gateway.Data)
+                    phone.Gateway.Data.Devices[0].IOs.RemoveAt(3);
+                phone.Alerts.Clear();
+                Drawer.Choose(phone, "Front Gate");
+                phone.WaitFor(() => phone.Alerts.Count == 1, "the mismatch noted");
+                Assert.Equal("Note: IO Statuses don't match, please refresh your permissions", phone.Alerts[0]);
+                phone.WaitFor(() => OutputState(phone, "Gate") == "Off", "the matching states shown");
+                phone.Settle(3500);
+                Assert.Single(phone.Alerts);
             }
         }
     }
