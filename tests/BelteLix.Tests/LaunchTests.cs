@@ -35,6 +35,12 @@ namespace BelteLix.Tests
                 phone.Relaunch();
                 phone.Settle();
                 Assert.Equal(1, phone.Count("[toast] Requesting Button Configurations..."));
+
+                // A configured app that had no push player id asks for configs when one comes.
+                phone.Main(() => phone.App.Properties.Remove("AppOneSignalPlayerId"));
+                phone.Relaunch();
+                phone.Settle();
+                Assert.Equal(2, phone.Count("[toast] Requesting Button Configurations..."));
                 Assert.Equal(1, phone.Count("[activity] android.settings.REQUEST_IGNORE_BATTERY_OPTIMIZATIONS package:com.samplevendor.xamarinapp"));
             }
         }
