@@ -42,6 +42,9 @@ namespace BelteLix.Tests
 
         static Phone()
         {
+            // The app blocks a pool thread for each request it makes, and here the gateway answers
+            // from the same process: the pool starts wide enough for both.
+            ThreadPool.SetMinThreads(32, 32);
             Console.SetOut(TextWriter.Synchronized(new Tee()));
             Console.SetIn(new KeyboardReader());
             MessagingCenter.Subscribe<Page, AlertArguments>(Subscriber, Page.AlertSignalName, (page, alert) =>
@@ -129,7 +132,7 @@ namespace BelteLix.Tests
                     return;
                 Thread.Sleep(50);
             }
-            Assert.Fail("Timed out waiting for: " + what);
+            Assert.Fail("Timed out waiting for: " + what + "\n" + Output.Substring(Math.Max(0, Output.Length - 3000)));
         }
 
         /// <summary>Lets what the main thread has queued run.</summary>

@@ -23,9 +23,9 @@ namespace BelteLix.Tests
                 phone.WaitFor(() => phone.Output.Contains("[speech] Gate opened"), "the message spoken");
 
                 Drawer.Choose(phone, "Front Gate");
-                Drawer.ShowTab<DeviceStatusPage>(phone);
-                Pushes.Deliver(phone, "AIRTIME", 1001, "2026-12-14 10:05:00", "R 50.00");
                 var status = phone.Main(() => Drawer.Tab<DeviceStatusPage>(phone).StatusContainer);
+                Drawer.AwaitDeviceStatus(phone, () => Drawer.Detail(phone).CurrentPage = Drawer.Tab<DeviceStatusPage>(phone));
+                Pushes.Deliver(phone, "AIRTIME", 1001, "2026-12-14 10:05:00", "R 50.00");
                 phone.WaitFor(() => status.AirtimeString == "R 50.00", "the balance shown");
                 Assert.Equal("Last Updated: 2026-12-14 10:05:00", status.AirtimeLastUpdated);
                 Assert.Equal("R 50.00", phone.Devices()[0].DeviceAirtime);
@@ -85,6 +85,22 @@ namespace BelteLix.Tests
                 phone.Launch();
                 phone.WaitFor(() => phone.Alerts.Contains("Permissions updated: Please reselect your device"), "the configs refreshed on opening");
                 Assert.False(phone.Main(() => new DatabaseManager().GetPersistentSettings(DatabaseManager.SETTINGS_IDENTIFIER_REFRESH_CONFIG_REQUIRED)).Single().BooleanField);
+
+                // In the background (stopped, not closed) the flag waits for the app to resume.
+                phone.Main(() =>
+                {
+                    phone.Activity.PerformPause();
+                    phone.Activity.PerformStop();
+                });
+                Broadcast("CONFIG", "Config changed");
+                phone.Settle();
+                phone.Alerts.Clear();
+                phone.Main(() =>
+                {
+                    phone.Activity.PerformRestart();
+                    phone.Activity.PerformResume();
+                });
+                phone.WaitFor(() => phone.Alerts.Contains("Permissions updated: Please reselect your device"), "the configs refreshed on resuming");
             }
         }
     }
