@@ -47,10 +47,11 @@ namespace BelteLix.Tests
                 phone.WaitFor(() => phone.App.AppChildLockPin == "1234", "the PIN stored");
                 Back(phone);
                 phone.WaitFor(() => phone.Gateway.PushAllowed.TryGetValue("27821234567", out var allowed) && !allowed, "the gateway told");
+                // The rest is stored once the gateway has answered.
+                phone.WaitFor(() => phone.App.AppEnableDoublePress, "the settings stored");
                 phone.Main(() =>
                 {
                     Assert.False(phone.App.AppSettingsAllowNotifications);
-                    Assert.True(phone.App.AppEnableDoublePress);
                     Assert.True(phone.App.AppChildLockEnabled);
                 });
                 Assert.False(phone.Devices()[0].NotificationMessageTextToSpeechEnabled);
