@@ -170,10 +170,8 @@ namespace Android.App
     {
         public NotificationChannel(string id, string name, NotificationImportance importance)
         {
-            Id = id;
         }
 
-        public string Id { get; }
         public NotificationVisibility LockscreenVisibility { get; set; }
 
         public void EnableVibration(bool vibration) { }
