@@ -24,10 +24,7 @@ namespace BelteLix
                 if (args.SelectedItem == null)
                     return;
 
-                // The Australian server serves Australia; every other country goes to the SA server.
-                string country = args.SelectedItem.ToString();
-                CountryLabel.Text = country;
-                (Application.Current as App).AppServerSelection = country == "Australia" ? CommsManager.AUS_SERVER : CommsManager.SA_SERVER;
+                CountryLabel.Text = args.SelectedItem.ToString();
                 await Navigation.PopAsync();
             };
             await Navigation.PushAsync(countriesPage);
@@ -58,6 +55,9 @@ namespace BelteLix
                 return;
             }
 
+            // The server of the country shown, chosen or not, sends the OTP and keeps the number:
+            // the Australian server serves Australia, every other country the SA server.
+            app.AppServerSelection = CountryLabel.Text == "Australia" ? CommsManager.AUS_SERVER : CommsManager.SA_SERVER;
             int oneTimePin = OtpGenerator.Next(10000, 100000);
             if (!await app.commsManager.RequestTwilioSend(phoneNumber, oneTimePin, sms))
                 return;

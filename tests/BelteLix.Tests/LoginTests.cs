@@ -16,18 +16,7 @@ namespace BelteLix.Tests
                 phone.Launch();
                 var login = phone.Main(() => (LoginPage)((NavigationPage)phone.App.MainPage).CurrentPage);
 
-                phone.Main(() =>
-                {
-                    var countryRow = Phone.Find<StackLayout>(login).Single(row => row.GestureRecognizers.Count == 1);
-                    ((TapGestureRecognizer)countryRow.GestureRecognizers[0]).SendTapped(countryRow);
-                });
-                phone.Main(() => ((CountriesPage)((NavigationPage)phone.App.MainPage).CurrentPage).Countries.SelectedItem = "Australia");
-                phone.Main(() =>
-                {
-                    Assert.Same(login, ((NavigationPage)phone.App.MainPage).CurrentPage);
-                    Assert.Equal(CommsManager.AUS_SERVER, phone.App.AppServerSelection);
-                    Phone.Tap(login, "Send OTP by SMS");
-                });
+                phone.Main(() => Phone.Tap(login, "Send OTP by SMS"));
                 Assert.Equal(1, phone.Count("[toast] Please enter your phone number"));
                 Assert.Empty(phone.Gateway.Sent);
 
@@ -51,7 +40,32 @@ namespace BelteLix.Tests
                 {
                     Assert.True(phone.App.IsAppConfigured);
                     Assert.Equal("27821234567", phone.App.AppPhoneNumber);
+                    Assert.Equal(CommsManager.SA_SERVER, phone.App.AppServerSelection);
                 });
+            }
+        }
+
+        [Fact]
+        public void TheCountryChosenPicksTheServerThatSendsTheOneTimePin()
+        {
+            using (var phone = new Phone())
+            {
+                phone.Launch();
+                var login = phone.Main(() => (LoginPage)((NavigationPage)phone.App.MainPage).CurrentPage);
+                phone.Main(() =>
+                {
+                    var countryRow = Phone.Find<StackLayout>(login).Single(row => row.GestureRecognizers.Count == 1);
+                    ((TapGestureRecognizer)countryRow.GestureRecognizers[0]).SendTapped(countryRow);
+                });
+                phone.Main(() => ((CountriesPage)((NavigationPage)phone.App.MainPage).CurrentPage).Countries.SelectedItem = "Australia");
+                phone.Main(() =>
+                {
+                    Assert.Same(login, ((NavigationPage)phone.App.MainPage).CurrentPage);
+                    Phone.Find<Entry>(login).Single().Text = "61412345678";
+                    Phone.Tap(login, "Send OTP by SMS");
+                });
+                phone.WaitFor(() => phone.Gateway.Sent.Count == 1, "the OTP sent");
+                Assert.Equal(CommsManager.AUS_SERVER, phone.Main(() => phone.App.AppServerSelection));
             }
         }
     }

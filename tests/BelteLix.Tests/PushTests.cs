@@ -14,15 +14,18 @@ namespace BelteLix.Tests
         {
             using (var phone = Drawer.WithDevices("27821234567"))
             {
+                Drawer.Choose(phone, "Front Gate");
+                Drawer.ShowTab<NotificationsPage>(phone);
                 Pushes.Deliver(phone, "NOTIFICATION", 1001, "2026-12-14 10:00:00", "Gate opened");
                 phone.WaitFor(() => Drawer.MenuItems(phone).Single(i => i.Title == "Front Gate").DeviceNotificationsUnread, "the drawer's unread mark");
+                phone.WaitFor(() => ((System.Collections.Generic.IEnumerable<Notification>)Phone.Find<Xamarin.Forms.ListView>(Drawer.Tab<NotificationsPage>(phone)).Single().ItemsSource)
+                    .Any(n => n.NotificationText == "Gate opened"), "the open Notifications tab listing it");
                 Assert.Equal(1, Stored(phone, "Gate opened"));
                 Assert.True(phone.Devices()[0].NotificationsUnread);
                 Assert.Equal(1, phone.Count("[ringtone] Chime"));
                 phone.WaitFor(() => phone.Output.Contains("[speech] Front Gate"), "the device name spoken");
                 phone.WaitFor(() => phone.Output.Contains("[speech] Gate opened"), "the message spoken");
 
-                Drawer.Choose(phone, "Front Gate");
                 var status = phone.Main(() => Drawer.Tab<DeviceStatusPage>(phone).StatusContainer);
                 Drawer.AwaitDeviceStatus(phone, () => Drawer.Detail(phone).CurrentPage = Drawer.Tab<DeviceStatusPage>(phone));
                 Pushes.Deliver(phone, "AIRTIME", 1001, "2026-12-14 10:05:00", "R 50.00");

@@ -128,9 +128,11 @@ namespace BelteLix.Classes
             // Fire-and-forget. The flag may not be saved yet when the message below is sent.
             dbManager.UpdateDevice(deviceList[0]);
 
-            // Subscribers update the UI, so the message is sent on the main thread.
+            // Subscribers update the UI, so the message and the table event are sent on the main
+            // thread.
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() => {
                 MessagingCenter.Send<NotificationManager>(this, "NotificationsUnreadChanged");
+                app.commsManager.raiseNotificationDbEvent();
             });
 
             // play ringtone
