@@ -50,8 +50,6 @@ namespace Android.App
             XNamespace android = "http://schemas.android.com/apk/res/android";
             Directory.CreateDirectory(Path.Combine(dataFolder, "Documents"));
             System.Environment.SetEnvironmentVariable("HOME", Path.GetFullPath(dataFolder));
-            lock (PowerManager.Exempted)
-                PowerManager.Exempted.Clear();
             current = new Application
             {
                 Apk = apk,
@@ -119,11 +117,19 @@ namespace Android.App
         public void PerformDestroy() => OnDestroy();
     }
 
-    /// <summary>Runs code on the main thread and waits for it, as Android's instrumentation does.</summary>
+    /// <summary>
+    /// Runs code on the main thread and waits for it, as Android's instrumentation does; on the
+    /// main thread itself it runs at once.
+    /// </summary>
     public static class Instrumentation
     {
         public static void RunOnMainSync(Action action)
         {
+            if (System.Threading.Thread.CurrentThread == Looper.MainLooper.Thread)
+            {
+                action();
+                return;
+            }
             var done = new TaskCompletionSource<bool>();
             new Handler(Looper.MainLooper).Post(() =>
             {
@@ -254,10 +260,7 @@ namespace Android.Content
         {
             Console.WriteLine("[activity] " + intent.Action + " " + intent.Data);
             if (intent.Action == Android.Provider.Settings.ActionRequestIgnoreBatteryOptimizations)
-            {
-                lock (PowerManager.Exempted)
-                    PowerManager.Exempted.Add(PackageName);
-            }
+                File.AppendAllLines(PowerManager.ExemptedFile, new[] { PackageName });
         }
 
         /// <summary>Delivers the intent, on the main thread, to each receiver whose filter takes its action.</summary>

@@ -2,7 +2,6 @@
 // calls it. The phone's screen and speaker are the console.
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Threading;
 
 namespace Android.OS
@@ -90,14 +89,11 @@ namespace Android.OS
 
     public class PowerManager : Java.Lang.Object
     {
-        /// <summary>Packages the person exempted in the system's battery dialog.</summary>
-        internal static readonly HashSet<string> Exempted = new HashSet<string>();
+        /// <summary>Packages the person exempted in the system's battery dialog, kept with the phone's data.</summary>
+        internal static string ExemptedFile => System.IO.Path.Combine(((Android.App.Application)Android.App.Application.Context).DataDir, "battery-optimization-exempted");
 
-        public bool IsIgnoringBatteryOptimizations(string packageName)
-        {
-            lock (Exempted)
-                return Exempted.Contains(packageName);
-        }
+        public bool IsIgnoringBatteryOptimizations(string packageName) =>
+            System.IO.File.Exists(ExemptedFile) && System.Array.IndexOf(System.IO.File.ReadAllLines(ExemptedFile), packageName) >= 0;
     }
 
     public static class Environment

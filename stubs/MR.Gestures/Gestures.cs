@@ -1,5 +1,7 @@
 // Stand-in for MR.Gestures: Forms views with gesture events. On a phone its renderer raises
 // them from touches; here the Raise methods are that renderer's part, and a test taps through them.
+// Each says whether the view took the touch: one with no handler for it leaves it to the views
+// around it.
 using System;
 
 namespace MR.Gestures
@@ -18,23 +20,23 @@ namespace MR.Gestures
         public event EventHandler<TapEventArgs> DoubleTapped;
         public event EventHandler<LongPressEventArgs> LongPressing;
 
-        public void RaiseTapping() => Tapping?.Invoke(this, new TapEventArgs());
-        public void RaiseDoubleTapped() => DoubleTapped?.Invoke(this, new TapEventArgs());
-        public void RaiseLongPressing() => LongPressing?.Invoke(this, new LongPressEventArgs());
+        public bool RaiseTapping() { Tapping?.Invoke(this, new TapEventArgs()); return Tapping != null; }
+        public bool RaiseDoubleTapped() { DoubleTapped?.Invoke(this, new TapEventArgs()); return DoubleTapped != null; }
+        public bool RaiseLongPressing() { LongPressing?.Invoke(this, new LongPressEventArgs()); return LongPressing != null; }
     }
 
     public class StackLayout : Xamarin.Forms.StackLayout
     {
         public event EventHandler<LongPressEventArgs> LongPressing;
 
-        public void RaiseLongPressing() => LongPressing?.Invoke(this, new LongPressEventArgs());
+        public bool RaiseLongPressing() { LongPressing?.Invoke(this, new LongPressEventArgs()); return LongPressing != null; }
     }
 
     public class Image : Xamarin.Forms.Image
     {
         public event EventHandler<TapEventArgs> Tapping;
 
-        public void RaiseTapping() => Tapping?.Invoke(this, new TapEventArgs());
+        public bool RaiseTapping() { Tapping?.Invoke(this, new TapEventArgs()); return Tapping != null; }
     }
 
     public class Button : Xamarin.Forms.Button

@@ -1,5 +1,6 @@
 // Stand-in for Acr.UserDialogs: the prompt dialog. Its default, installed by Init, asks on the
-// console and takes the next line typed as the answer; a test sets Instance to answer itself.
+// console and takes the next line typed as the answer (its cancel text cancels); a test sets
+// Instance to answer itself.
 using System;
 using System.Threading.Tasks;
 
@@ -49,11 +50,11 @@ namespace Acr.UserDialogs
 
         public Task<PromptResult> PromptAsync(PromptConfig config)
         {
-            Console.WriteLine("[prompt] " + config.Title + " (" + config.Placeholder + ")");
+            Console.WriteLine("[prompt] " + config.Title + " (" + config.Placeholder + ") [" + config.OkText + " / " + config.CancelText + "]");
             return Task.Run(() =>
             {
                 var line = Console.ReadLine();
-                return new PromptResult(line != null, line);
+                return new PromptResult(line != null && line != config.CancelText, line);
             });
         }
     }
