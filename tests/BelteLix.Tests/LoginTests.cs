@@ -66,6 +66,8 @@ namespace BelteLix.Tests
                 });
                 phone.WaitFor(() => phone.Gateway.Sent.Count == 1, "the OTP sent");
                 Assert.Equal(CommsManager.AUS_SERVER, phone.Main(() => phone.App.AppServerSelection));
+                phone.Type("00000");
+                phone.WaitFor(() => phone.Output.Contains("[toast] Incorrect OTP, please try again"), "the prompt answered");
             }
         }
     }
