@@ -52,6 +52,10 @@ namespace BelteLix{
         private Device CurrentDevice;
         private Boolean DeviceHasGateStatus = false;
         private static Timer IOStateRequestTimer;
+        /// <summary>
+        /// The newest page, the one attached to the comms manager events and the settings message.
+        /// </summary>
+        private static ActivationsPage SubscribedPage;
         private Boolean IOMatchingErrorTriggered = false;
         #endregion
 
@@ -78,13 +82,17 @@ namespace BelteLix{
                 app.commsManager.RequestIOStatusFavourites(ids.ToList());
             }
             app.commsManager.RequestDeviceInfoInBackground(app.AppSelectedDeviceId);
-            // Removing each handler before adding it keeps a new page instance from being
-            // subscribed to the same events twice.
-            app.commsManager.ActivationDbTableChanged -= OnActivationDbTableChanged; //making sure not to subscribe multiple times
+            // The page this one replaces is detached first, so only the newest page stays
+            // subscribed and the pages before it can be freed.
+            if (SubscribedPage != null){
+                app.commsManager.ActivationDbTableChanged -= SubscribedPage.OnActivationDbTableChanged; //making sure not to subscribe multiple times
+                app.commsManager.ActivationSent -= SubscribedPage.OnActivationSent; //making sure not to subscribe multiple times
+                app.commsManager.HttpReplyReceived -= SubscribedPage.OnHttpReplyReceived; //making sure not to subscribe multiple times
+                MessagingCenter.Unsubscribe<SettingsPage>(SubscribedPage, "AppMessageCentreChildLockSwitchChanged");
+            }
+            SubscribedPage = this;
             app.commsManager.ActivationDbTableChanged += OnActivationDbTableChanged;
-            app.commsManager.ActivationSent -= OnActivationSent; //making sure not to subscribe multiple times
             app.commsManager.ActivationSent += OnActivationSent;
-            app.commsManager.HttpReplyReceived -= OnHttpReplyReceived; //making sure not to subscribe multiple times
             app.commsManager.HttpReplyReceived += OnHttpReplyReceived;
 
             firstOnAppearing = true;
@@ -107,6 +115,8 @@ namespace BelteLix{
                 MessagingCenter.Unsubscribe<CommsManager, IOStatesFavouritesPage>(this, "IOStatesReadyFavourites");//For safety, Subbing before unsubbing ocassionaly caused triggering twice
                 MessagingCenter.Subscribe<CommsManager, IOStates>(this, "IOStatesReady", OnIOStatusReady);
                 MessagingCenter.Subscribe<CommsManager, IOStatesFavouritesPage>(this, "IOStatesReadyFavourites", OnIOStatusReadyFavourites);
+                // Kept while the page is hidden, so the change made on the settings page reaches it.
+                MessagingCenter.Unsubscribe<SettingsPage>(this, "AppMessageCentreChildLockSwitchChanged");
                 MessagingCenter.Subscribe<SettingsPage>(this, "AppMessageCentreChildLockSwitchChanged", OnChildLockSwitchChanged);
             }
 
@@ -541,13 +551,15 @@ namespace BelteLix{
                 IOStates deviceIOState = iOStates.IOFav.Find(x => x.DeviceId == activ.FK_DeviceId);
 
                 // Any favourite whose device's stored permission version differs from the reported
-                // one triggers a single full config request after the loop.
-                if (DeviceListFavouritesPage.Count >= 1){
-                    if (DeviceListFavouritesPage.Find(x => x.DeviceId == activ.FK_DeviceId).RefreshPermissionVersion != deviceIOState.RefreshPermissionVersion){
+                // one triggers a single full config request after the loop. A device the reply
+                // leaves out, or one no longer stored, has no version to compare.
+                if (DeviceListFavouritesPage.Count >= 1 && deviceIOState != null){
+                    Device favouriteDevice = DeviceListFavouritesPage.Find(x => x.DeviceId == activ.FK_DeviceId);
+                    if (favouriteDevice != null && favouriteDevice.RefreshPermissionVersion != deviceIOState.RefreshPermissionVersion){
                         RefreshPermissionNeeded = true;
                     }                        
                 }
-                IOStates.IO io = deviceIOState.IOList.Find(x => x.IONumber == activ.IONumber); 
+                IOStates.IO io = deviceIOState?.IOList.Find(x => x.IONumber == activ.IONumber); 
                 if (deviceIOState != null && io != null){
                 if (activ.IODirection == Activation.IODIRECTION_OUTPUT){
                         int id = ActivationButtonsList.FindIndex(x => (x.ButtonId == activ.IONumber && x.DeviceId == activ.FK_DeviceId));

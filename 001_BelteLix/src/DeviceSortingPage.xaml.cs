@@ -71,6 +71,11 @@ namespace BelteLix
 			// A device already tapped keeps its first number, so positions run 1, 2, 3 without
 			// gaps or repeats until Reset.
 			if (!item.HasBeenSet) {
+				// The first tap starts a new order: the stored positions are cleared, so the
+				// devices left untapped go last instead of sharing the new numbers.
+				if (OrderCount == 1) {
+					Reset_Button_Clicked (sender, e);
+				}
 				item.DeviceOrder = OrderCount.ToString ();
 				OrderCount++;
 				item.HasBeenSet = true;

@@ -11,6 +11,8 @@ namespace BelteLix
 	{
 		private DatabaseManager DbManager = new DatabaseManager ();
 		private int isAdmin = 0;
+		/// <summary>The newest page, the one attached to the managers' events.</summary>
+		private static DeviceStatusPage SubscribedPage;
 
 		public DeviceStatusContainer StatusContainer { get; }
 
@@ -20,13 +22,16 @@ namespace BelteLix
 			StatusContainer = new DeviceStatusContainer ();
 			BindingContext = this;
 			App app = Application.Current as App;
-			// Removing each handler before adding it keeps this page subscribed at most once to
-			// each event.
-			app.notificationManager.IOStatusNotificationReceived -= OnIOStatusNotificationReceived;
+			// Removing the page this one replaces before adding this one keeps a single page
+			// subscribed to each event.
+			if (SubscribedPage != null) {
+				app.notificationManager.IOStatusNotificationReceived -= SubscribedPage.OnIOStatusNotificationReceived;
+				app.notificationManager.AirtimeNotifcationReceived -= SubscribedPage.OnAirtimeNotificationReceived;
+				app.commsManager.DeviceStatusReady -= SubscribedPage.OnDeviceStatusReady;
+			}
+			SubscribedPage = this;
 			app.notificationManager.IOStatusNotificationReceived += OnIOStatusNotificationReceived;
-			app.notificationManager.AirtimeNotifcationReceived -= OnAirtimeNotificationReceived;
 			app.notificationManager.AirtimeNotifcationReceived += OnAirtimeNotificationReceived;
-			app.commsManager.DeviceStatusReady -= OnDeviceStatusReady;
 			app.commsManager.DeviceStatusReady += OnDeviceStatusReady;
 			// If no device matches the selected id, isAdmin stays 0, so the form is left in place
 			// but OnAppearing sends no info request.

@@ -64,8 +64,7 @@ namespace BelteLix
 
         /// <summary>
         /// Selects the starting tab after initialisation. If that tab's page was removed from
-        /// Children (for example, notifications on iOS), CurrentPage is still set to the detached
-        /// page.
+        /// Children (for example, notifications on iOS), the activations tab is selected instead.
         /// </summary>
         public NavigationDrawerPageDetail(TabNames tabname)
         {
@@ -89,6 +88,10 @@ namespace BelteLix
                 default:
                     this.CurrentPage = activationsPage;
                     break;
+            }
+            if (!this.Children.Contains(this.CurrentPage))
+            {
+                this.CurrentPage = activationsPage;
             }
         }
 

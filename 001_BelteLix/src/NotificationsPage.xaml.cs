@@ -14,6 +14,8 @@ namespace BelteLix
     {
         DatabaseManager DbManager;
         public static ObservableCollection<Notification> Items { get; set; }
+        /// <summary>The newest page, the one attached to the notification table event.</summary>
+        static NotificationsPage SubscribedPage;
 
         public NotificationsPage()
         {
@@ -21,9 +23,11 @@ namespace BelteLix
 
             DbManager = new DatabaseManager();
             App app = (Application.Current as App);
-            // Removing before adding keeps a single subscription when the page is constructed
-            // again.
-            app.commsManager.NotificationDbTableChanged -= OnNotificationDbTableChanged;
+            // Removing the page this one replaces before adding this one keeps a single
+            // subscription when the page is constructed again.
+            if (SubscribedPage != null)
+                app.commsManager.NotificationDbTableChanged -= SubscribedPage.OnNotificationDbTableChanged;
+            SubscribedPage = this;
             app.commsManager.NotificationDbTableChanged += OnNotificationDbTableChanged;
 
             BindingContext = this;
@@ -65,7 +69,8 @@ namespace BelteLix
             if (app.AppSelectedDeviceId != -123)
             {
                 devices = DbManager.GetDevices(-1, null, null, app.AppSelectedDeviceId);
-                if (devices.Count > 0)
+                // -1 selects no device, and the lookup then returns them all.
+                if (devices.Count > 0 && app.AppSelectedDeviceId != -1)
                 {
                     if (devices[0].NotificationsUnread == true)
                     {
@@ -100,9 +105,9 @@ namespace BelteLix
         }
 
         /// <summary>
-        /// Blank text reloads from the store; otherwise it filters the current Items, so a second
-        /// search narrows an earlier result. Any exception, including a null field or a null Items,
-        /// gives an empty list.
+        /// Blank text reloads from the store; otherwise it filters a fresh load of the store, so a
+        /// broader search finds again what a narrower one left out. Any exception, including a null
+        /// field or a null Items, gives an empty list.
         /// </summary>
         ObservableCollection<Notification> GetNotifications(string searchText = null)
         {
@@ -117,7 +122,8 @@ namespace BelteLix
 
                     return Items;
                 }
-                else return new ObservableCollection<Notification>(Items.Where(c => c.NotificationText.Contains(searchText) || c.NotificationDate.Contains(searchText) || c.NotificationDetail.Contains(searchText) || c.NotificationTime.Contains(searchText)).ToList());
+                GetNotificationsFromDb((Application.Current as App).AppSelectedDeviceId);
+                return new ObservableCollection<Notification>(Items.Where(c => c.NotificationText.Contains(searchText) || c.NotificationDate.Contains(searchText) || c.NotificationDetail.Contains(searchText) || c.NotificationTime.Contains(searchText)).ToList());
 
             }
             catch
@@ -154,8 +160,7 @@ namespace BelteLix
 
         void SearchBar_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // Items is replaced, so the delete handlers and later filters work on the filtered
-            // set.
+            // Items is replaced, so the delete handlers work on the filtered set.
             Items = GetNotifications(e.NewTextValue);
             listView.ItemsSource = Items;
         }

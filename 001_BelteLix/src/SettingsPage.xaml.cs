@@ -98,27 +98,16 @@ namespace BelteLix
 			base.OnDisappearing ();
 			App app = Application.Current as App;
 
-			// The server is contacted only when the notification setting actually changed. On
-			// failure the app settings go back to the values captured in OnAppearing, but the
-			// switch keeps showing the user's choice.
-			if (PreviousNotificationState != !AllowNotificationsSwitch.IsToggled) {
-				app.AppSettingsAllowNotifications = !AllowNotificationsSwitch.IsToggled;
-				bool resultSendSettingServer = await app.commsManager.SendSettingsToServer ();
-				if (resultSendSettingServer == false) {
-					app.AppSettingsAllowNotifications = PreviousNotificationState;
-					app.AppSettingsRealTimeIOs = PreviousAllowIOState;
-				}
-			}
 			// The child lock handler is detached before the lock state is read, so no PIN prompt
 			// can open while the page closes.
 			ChildLockSwitch.Toggled -= ChildLockSwitch_Toggled;
 			// These two settings are stored on every close, whether or not they changed. They are
-			// written only after the server call above has returned.
+			// written before the server call below, so a page shown again before it returns loads
+			// them.
 			app.AppEnableDoublePress = DoublePressActivationSwitch.IsToggled;
 			app.AppChildLockEnabled = ChildLockSwitch.IsToggled;
-			// This message goes out only when double press activation changed. A change to the
-			// child lock alone sends nothing.
-			if (PreviousEnableDoublePressActivationState != DoublePressActivationSwitch.IsToggled) {
+			// This message goes out when double press activation or the child lock changed.
+			if (PreviousEnableDoublePressActivationState != DoublePressActivationSwitch.IsToggled || PreviousEnableChildLockState != ChildLockSwitch.IsToggled) {
 				MessagingCenter.Send<SettingsPage>(this, "AppMessageCentreChildLockSwitchChanged");
 			}
 
@@ -136,6 +125,20 @@ namespace BelteLix
 				if (devices.Count > 0) {
 					devices [0].NotificationMessageTextToSpeechEnabled = NotificationMessageTextToSpeechSwitch.IsToggled;
 					dbManager.UpdateDevice (devices [0]);
+				}
+			}
+			// The server is contacted only when the notification setting actually changed. On
+			// failure the app settings go back to the values captured in OnAppearing (kept here, as
+			// the page may appear again before the reply), but the switch keeps showing the user's
+			// choice.
+			if (PreviousNotificationState != !AllowNotificationsSwitch.IsToggled) {
+				bool previousNotificationState = PreviousNotificationState;
+				bool previousAllowIOState = PreviousAllowIOState;
+				app.AppSettingsAllowNotifications = !AllowNotificationsSwitch.IsToggled;
+				bool resultSendSettingServer = await app.commsManager.SendSettingsToServer ();
+				if (resultSendSettingServer == false) {
+					app.AppSettingsAllowNotifications = previousNotificationState;
+					app.AppSettingsRealTimeIOs = previousAllowIOState;
 				}
 			}
 		}

@@ -27,15 +27,18 @@ namespace BelteLix.Droid
                 .SetContentTitle(title)
                 .SetContentText(text)
                 .SetSmallIcon(Resource.Drawable.icon)
-                .SetDefaults(NotificationDefaults.Sound | NotificationDefaults.Vibrate);
+                .SetDefaults(NotificationDefaults.Sound | NotificationDefaults.Vibrate)
+                .SetWhen(new DateTimeOffset(time).ToUnixTimeMilliseconds());
+            // From API 26 a notification is posted only on a channel: the events channel that
+            // MainActivity creates.
+            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26)
+            {
+                notificationBuilder.SetChannelId("com.samplevendor.xamarinapp.event");
+            }
 
             var notification = notificationBuilder.Build();
             var manager = Application.Context.GetSystemService(Context.NotificationService) as NotificationManager;
             manager.Notify(0, notification);
-
-            // SetWhen is called after Build and Notify, so it doesn't change the notification that
-            // was already posted.
-            notificationBuilder.SetWhen(time.Millisecond);
         }
 
     }

@@ -176,8 +176,10 @@ namespace Android.App
     {
         public NotificationChannel(string id, string name, NotificationImportance importance)
         {
+            Id = id;
         }
 
+        public string Id { get; }
         public NotificationVisibility LockscreenVisibility { get; set; }
 
         public void EnableVibration(bool vibration) { }
@@ -195,6 +197,7 @@ namespace Android.App
     {
         internal string Title;
         internal string Text;
+        internal string ChannelId;
 
         public class Builder : Java.Lang.Object
         {
@@ -210,19 +213,34 @@ namespace Android.App
             public Builder SetSmallIcon(int icon) => this;
             public Builder SetDefaults(NotificationDefaults defaults) => this;
             public Builder SetWhen(long when) => this;
+            public Builder SetChannelId(string channelId) { notification.ChannelId = channelId; return this; }
             public Notification Build() => notification;
         }
     }
 
-    /// <summary>The status bar: the notifications it shows, by id.</summary>
+    /// <summary>
+    /// The status bar: the notifications it shows, by id. From API 26 it posts only a notification
+    /// on a channel the app created; any other it drops with a warning in the log.
+    /// </summary>
     public class NotificationManager : Java.Lang.Object
     {
         internal readonly Dictionary<int, Notification> Shown = new Dictionary<int, Notification>();
+        readonly HashSet<string> channels = new HashSet<string>();
 
-        public void CreateNotificationChannel(NotificationChannel channel) { }
+        public void CreateNotificationChannel(NotificationChannel channel)
+        {
+            lock (channels)
+                channels.Add(channel.Id);
+        }
 
         public void Notify(int id, Notification notification)
         {
+            lock (channels)
+                if ((int)Android.OS.Build.VERSION.SdkInt >= 26 && (notification.ChannelId == null || !channels.Contains(notification.ChannelId)))
+                {
+                    Android.Util.Log.Info("NotificationService", "No Channel found for channelId=" + notification.ChannelId);
+                    return;
+                }
             lock (Shown)
                 Shown[id] = notification;
             Console.WriteLine("[notification] " + notification.Title + ": " + notification.Text);

@@ -55,6 +55,7 @@ namespace Android.Media
         {
             public ListCursor(int count) { Count = count; }
             public int Count { get; }
+            public void Close() { }
         }
     }
 }
@@ -64,6 +65,7 @@ namespace Android.Content
     public interface ICursor
     {
         int Count { get; }
+        void Close();
     }
 }
 

@@ -259,12 +259,12 @@ namespace BelteLix.Gateway
 
         /// <summary>
         /// Reads the app's SipherNumber encoding: each character shifted by 53, the two halves
-        /// reversed and swapped, then shifted by 145 (an odd length loses its last character).
+        /// reversed and swapped, then shifted by 145; of an odd length, the right half is the longer.
         /// </summary>
         static string UnSipher(string value)
         {
             string swapped = Shift(value, -145);
-            int half = swapped.Length / 2;
+            int half = swapped.Length - swapped.Length / 2;
             string right = Reverse(swapped.Substring(0, half));
             string left = Reverse(swapped.Substring(half));
             return Shift(left + right, -53);

@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using BelteLix.Classes;
 using Xamarin.Forms;
 using Xunit;
@@ -41,7 +44,20 @@ namespace BelteLix.Tests
                     Assert.IsType<NotificationsPage>(Drawer.Detail(phone).CurrentPage);
                     Phone.Activate(Drawer.Detail(phone), null);
                 });
-                phone.Main(() => Assert.Equal("Front Gate", Drawer.Detail(phone).Title));
+                // A tab the favourites page lacks gives way to the activations tab.
+                phone.Main(() =>
+                {
+                    Assert.Equal("Front Gate", Drawer.Detail(phone).Title);
+                    Drawer.Detail(phone).CurrentPage = Drawer.Tab<CommandsPage>(phone);
+                    Phone.Activate(Drawer.Detail(phone), null);
+                });
+                phone.Main(() => Phone.Activate(Drawer.Detail(phone), null));
+                phone.Main(() => Assert.Same(Drawer.Tab<ActivationsPage>(phone), Drawer.Detail(phone).CurrentPage));
+
+                // Of the pages each choice built, only the newest listens to the tables.
+                int Listening<T>(string tableEvent) => ((Delegate)typeof(CommsManager).GetField(tableEvent, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(phone.App.commsManager)).GetInvocationList().Count(d => d.Target is T);
+                Assert.Equal(1, Listening<ActivationsPage>("ActivationDbTableChanged"));
+                Assert.Equal(1, Listening<NotificationsPage>("NotificationDbTableChanged"));
 
                 phone.Main(() =>
                 {
@@ -83,8 +99,10 @@ namespace BelteLix.Tests
                 Assert.Equal(new[] { 1, 999 }, phone.Devices().Select(d => d.DeviceListOrder));
                 Assert.Empty(phone.Main(() => phone.App.MainPage.Navigation.ModalStack));
 
+                // The first tap starts the order afresh, so no two devices share a number.
                 sorting = OpenSorting();
                 Choose(sorting, "Front Gate");
+                Assert.Equal("-,1", Orders(sorting));
                 phone.Main(() => Phone.Tap(sorting, "Cancel"));
                 phone.Settle();
                 Assert.Equal(new[] { 1, 999 }, phone.Devices().Select(d => d.DeviceListOrder));
@@ -181,6 +199,47 @@ namespace BelteLix.Tests
         }
 
         [Fact]
+        public void FavouritesOfADeviceTheGatewayLeavesOutDoNotStopThePoll()
+        {
+            using (var phone = Drawer.WithDevices("27821234567"))
+            {
+                phone.Main(() =>
+                {
+                    var database = new DatabaseManager();
+                    foreach (var activation in database.GetActivations().Where(a => a.IONumber == 1))
+                    {
+                        activation.FavouritesFlag = Activation.ON;
+                        database.UpdateActivation(activation);
+                    }
+                });
+                lock (phone.Gateway.Data)
+                    phone.Gateway.Data.Devices[1].AppNumbers.Clear();
+                Drawer.Choose(phone, "Favourites");
+                phone.WaitFor(() => OutputState(phone, "Gate") == "Off", "the favourites poll");
+                // The page's own timer polls again after 3 s.
+                phone.Settle(3500);
+                Assert.DoesNotContain("FATAL EXCEPTION", phone.Output);
+                Assert.Equal(" ", OutputState(phone, "Pump"));
+            }
+        }
+
+        /// <summary>A timer stopped and started again ticks once a second, not twice.</summary>
+        [Fact]
+        public void ATimerStartedAgainKeepsOneRun()
+        {
+            int ticks = 0;
+            var timer = new Classes.Timer(1, 100);
+            timer.Elapsed += (sender, e) => Interlocked.Increment(ref ticks);
+            timer.Start();
+            timer.Stop();
+            timer.Start();
+            SpinWait.SpinUntil(() => Volatile.Read(ref ticks) > 0, 5000);
+            Thread.Sleep(300);
+            timer.Stop();
+            Assert.Equal(1, Volatile.Read(ref ticks));
+        }
+
+        [Fact]
         public void NotificationsListNewestFirstThenReadSearchAndDelete()
         {
             using (var phone = Drawer.WithDevices("27821234567"))
@@ -206,8 +265,12 @@ namespace BelteLix.Tests
                 Assert.False(phone.Devices().Single(d => d.DeviceId == 1001).NotificationsUnread);
                 Assert.False(Drawer.MenuItems(phone).Single(i => i.Title == "Front Gate").DeviceNotificationsUnread);
 
-                phone.Main(() => Phone.Find<SearchBar>(Drawer.Tab<NotificationsPage>(phone)).Single().Text = "Beam");
+                void Search(string text) => phone.Main(() => Phone.Find<SearchBar>(Drawer.Tab<NotificationsPage>(phone)).Single().Text = text);
+                Search("Beam");
                 Assert.Equal(new[] { "Beam broken" }, Shown().Select(n => n.NotificationText));
+                Search("e");
+                Assert.Equal(new[] { "Beam broken", "Gate opened" }, Shown().Select(n => n.NotificationText));
+                Search("Beam");
 
                 void ContextAction(Notification item, string text) => phone.Main(() =>
                 {
@@ -219,7 +282,7 @@ namespace BelteLix.Tests
                 Assert.Empty(Shown());
                 Assert.Equal(new[] { "Gate opened" }, phone.Main(() => new DatabaseManager().GetNotifications(FkDeviceIdOptional: 1001)).Select(n => n.NotificationText));
 
-                phone.Main(() => Phone.Find<SearchBar>(Drawer.Tab<NotificationsPage>(phone)).Single().Text = "");
+                Search("");
                 ContextAction(Shown().Single(), "Delete All Items");
                 Assert.Empty(Shown());
                 Assert.Equal(new[] { "Tank low" }, phone.Main(() => new DatabaseManager().GetNotifications()).Select(n => n.NotificationText));

@@ -42,6 +42,10 @@ namespace BelteLix.Tests
                 phone.Settle();
                 Assert.Equal(2, phone.Count("[toast] Requesting Button Configurations..."));
                 Assert.Equal(1, phone.Count("[activity] android.settings.REQUEST_IGNORE_BATTERY_OPTIMIZATIONS package:com.samplevendor.xamarinapp"));
+
+                // A local notification goes out on the channel the launch created.
+                phone.Main(() => DependencyService.Get<ILocalNotification>().SendLocalNotification("G-REMOTE", "Gate opened", System.DateTime.Now));
+                Assert.Equal(1, phone.Count("[notification] G-REMOTE: Gate opened"));
             }
         }
     }

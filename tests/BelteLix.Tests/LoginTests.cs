@@ -20,18 +20,24 @@ namespace BelteLix.Tests
                 Assert.Equal(1, phone.Count("[toast] Please enter your phone number"));
                 Assert.Empty(phone.Gateway.Sent);
 
+                // A number of 12 digits makes the request an odd length; it arrives whole.
                 phone.Main(() =>
                 {
-                    Phone.Find<Entry>(login).Single().Text = "27821234567";
+                    Phone.Find<Entry>(login).Single().Text = "278212345678";
                     Phone.Tap(login, "Send OTP by WhatsApp");
                 });
                 phone.WaitFor(() => phone.Gateway.Sent.Count == 1, "the OTP sent");
-                Assert.StartsWith("[whatsapp 27821234567] Welcome to G-REMOTE. Your OTP is ", phone.Gateway.Sent[0]);
+                Assert.StartsWith("[whatsapp 278212345678] Welcome to G-REMOTE. Your OTP is ", phone.Gateway.Sent[0]);
+                Assert.EndsWith(" entering this code in the G-REMOTE App.", phone.Gateway.Sent[0]);
                 phone.Type("00000");
                 phone.WaitFor(() => phone.Output.Contains("[toast] Incorrect OTP, please try again"), "a wrong OTP refused");
                 Assert.False(phone.Main(() => phone.App.IsAppConfigured));
 
-                phone.Main(() => Phone.Tap(login, "Send OTP by SMS"));
+                phone.Main(() =>
+                {
+                    Phone.Find<Entry>(login).Single().Text = "27821234567";
+                    Phone.Tap(login, "Send OTP by SMS");
+                });
                 phone.WaitFor(() => phone.Gateway.Sent.Count == 2, "the OTP sent");
                 phone.Type(Regex.Match(phone.Gateway.Sent[1], @"\[sms 27821234567\] .*OTP is (\d{5})\.").Groups[1].Value);
                 phone.WaitFor(() => phone.App.MainPage is NavigationDrawerPage, "the drawer shown");

@@ -47,7 +47,6 @@ namespace BelteLix.Tests
                 phone.WaitFor(() => phone.App.AppChildLockPin == "1234", "the PIN stored");
                 Back(phone);
                 phone.WaitFor(() => phone.Gateway.PushAllowed.TryGetValue("27821234567", out var allowed) && !allowed, "the gateway told");
-                // The rest is stored once the gateway has answered.
                 phone.WaitFor(() => phone.App.AppEnableDoublePress, "the settings stored");
                 phone.Main(() =>
                 {
@@ -69,6 +68,43 @@ namespace BelteLix.Tests
                 Back(phone);
                 phone.WaitFor(() => phone.Output.Contains("[toast] Settings failed to save, please try again"), "the failure toasted");
                 Assert.False(phone.Main(() => phone.App.AppSettingsAllowNotifications));
+            }
+        }
+
+        [Fact]
+        public void ALockChangedBeforeTheGatewayAnswersIsKeptAndAnnounced()
+        {
+            using (var phone = Drawer.WithDevices("27821234567"))
+            {
+                Drawer.Choose(phone, "Front Gate");
+                var listener = new object();
+                int announced = 0;
+                MessagingCenter.Subscribe<SettingsPage>(listener, App.AppMessageCentreChildLockSwitchChanged, page => announced++);
+                var settings = OpenSettings(phone);
+                phone.Main(() => settings.FindByName<Switch>("AllowNotificationsSwitch").IsToggled = true);
+                phone.Type("1234");
+                phone.Main(() => settings.FindByName<Switch>("ChildLockSwitch").IsToggled = true);
+                phone.WaitFor(() => phone.App.AppChildLockPin == "1234", "the PIN stored");
+
+                // To the tone page and back while the gateway has still to answer.
+                lock (phone.Gateway.Data)
+                {
+                    phone.Main(() => TapCell(settings.FindByName<TableSection>("DeviceSpecificSettingsSection")[1]));
+                    phone.WaitFor(() => Top(phone) is ToneSelectionPage, "the tone page");
+                    Back(phone);
+                    phone.WaitFor(() => Top(phone) == settings, "the settings again");
+                }
+                phone.WaitFor(() => phone.Gateway.PushAllowed.ContainsKey("27821234567"), "the gateway told");
+                phone.Settle();
+                Back(phone);
+                phone.Settle();
+                phone.Main(() =>
+                {
+                    Assert.True(phone.App.AppChildLockEnabled);
+                    Assert.False(phone.App.AppSettingsAllowNotifications);
+                });
+                Assert.Equal(1, phone.Main(() => announced));
+                MessagingCenter.Unsubscribe<SettingsPage>(listener, App.AppMessageCentreChildLockSwitchChanged);
             }
         }
 

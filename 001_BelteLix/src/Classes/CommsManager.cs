@@ -118,16 +118,16 @@ namespace BelteLix.Classes {
 
 		public async void RequestBulkSmsSend(string phoneNumber, int oneTimePin)
 		{
-		    string message = "Welcome+to+G-REMOTE." +
-		        "+Your+OTP+is+" + oneTimePin.ToString() + "." +
-		        "+Please+verify+your+phone+number+by+entering+this+code+in+the+G-REMOTE+App.";
-            string uri = "http://bulksms.2way.co.za/eapi/submission/send_sms/2/2.0?" +
-                "username=YOUR_USERNAME&password=YOUR_PASSWORD&message=" +  message +
-			    "&msisdn=" + phoneNumber;
+		    string message = "Welcome to G-REMOTE." +
+		        " Your OTP is " + oneTimePin.ToString() + "." +
+		        " Please verify your phone number by entering this code in the G-REMOTE App.";
+            string uri = "https://bulksms.2way.co.za/eapi/submission/send_sms/2/2.0";
 			
-		    var content = new StringContent("Test");
-		    HttpResponseMessage response = await _httpClient.PostAsync(uri, content);
+		    // The account, number and message go form-encoded in the body, over HTTPS.
+		    var content = new FormUrlEncodedContent(new Dictionary<string, string> {
+		        { "username", "YOUR_USERNAME" }, { "password", "YOUR_PASSWORD" }, { "message", message }, { "msisdn", phoneNumber } });
 		    try {
+		        HttpResponseMessage response = await _httpClient.PostAsync(uri, content);
                 response.EnsureSuccessStatusCode ();
 		    }
 		    catch (Exception ex) {
@@ -1614,7 +1614,7 @@ namespace BelteLix.Classes {
 		static string SipherNumber (string phone) {
 			phone = Caesar (phone, 53);
 			var l = phone.Substring (0, phone.Length / 2);
-			var r = phone.Substring (phone.Length / 2, phone.Length / 2);
+			var r = phone.Substring (phone.Length / 2);
 			var mod = ReverseString (r) + ReverseString (l);
 			var smod = Caesar (mod, 145);
 			return smod;

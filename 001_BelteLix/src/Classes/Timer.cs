@@ -24,6 +24,7 @@ namespace BelteLix.Classes
         public int TimeOutCount { get { return _timeOutCount; } set { _timeOutCount = value; } }
 
         bool _isRunning;
+        int _runCount;
         public bool IsRunning { get { return _isRunning; } set { _isRunning = value; } }
 
         public event EventHandler Elapsed;
@@ -57,10 +58,13 @@ namespace BelteLix.Classes
         public async Task Start()
         {
             int seconds = 0;
+            // Each Start begins a new run; an earlier run still waiting on its delay then ends
+            // instead of ticking beside this one.
+            int run = ++_runCount;
 
             IsRunning = true;
 
-            while (IsRunning)
+            while (IsRunning && run == _runCount)
             {
                 // Skips second 0, so WaitTime 5 fires at 5, 10, 15 seconds.
                 if ((seconds != 0) && (seconds % WaitTime == 0))
@@ -75,7 +79,8 @@ namespace BelteLix.Classes
 
                 if (_timeOutCount >= Timeout)
                 {
-                    // Stop comes before the event, so a handler may call Start again cleanly.
+                    // Stop comes before the event, so a handler may call Start again; this run
+                    // then ends.
                     Stop();
                     OnTimeoutReached();
                 }

@@ -157,9 +157,9 @@ namespace BelteLix.CustomLayouts {
                 labelDeviceName.VerticalOptions = LayoutOptions.End;
                 InputContainerLayout.HeightRequest = 60;
 
-                // Proportional flags: 0.2 puts the name about a fifth of the way across, the icon
-                // at 0.5 the middle and the state at 0.7; each box fills the whole cell with width
-                // and height 1.
+                // Each box fills the whole cell (proportional width and height 1), so its x has no
+                // effect: a view's own options place it in the box, the name at the start, the icon
+                // in the middle and the state at the end.
                 InputContainerLayout.Children.Add(InputNameLabel, new Rectangle(0.2, 0.5, 1, 1), AbsoluteLayoutFlags.All);
                 InputContainerLayout.Children.Add(labelDeviceName, new Rectangle(0.2, 0.5, 1, 1), AbsoluteLayoutFlags.All);
 

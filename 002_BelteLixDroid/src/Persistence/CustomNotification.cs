@@ -44,6 +44,7 @@ namespace BelteLix.Droid.Persistence
             		var tone = new ToneContainer(ringtoneMgr.GetRingtone(i).GetTitle(Application.Context), i, selectedTone);  
             		ringtonesList.Add(tone);     
             	}
+				items.Close();
 				return ringtonesList;
 			});
 			
@@ -77,10 +78,12 @@ namespace BelteLix.Droid.Persistence
         		if(ringtoneMgr.GetRingtone(i).GetTitle(Android.App.Application.Context).Equals(ringtoneName))
         		{
         			ringtoneMgr.GetRingtone(i).Play();
+        			items.Close();
         			return;
         		}
         		
         	}
+        	items.Close();
         			// Fallback when the name is not found, for example after the tone was removed
         			// from the device.
         			Android.Net.Uri ringtoneUriFinal  = RingtoneManager.GetActualDefaultRingtoneUri(Android.App.Application.Context, RingtoneType.Notification);		 
@@ -105,6 +108,7 @@ namespace BelteLix.Droid.Persistence
         	else{
         		ringtoneMgr.GetRingtone(ringtonePosition).Play();
         	}
+        	items.Close();
         }
         
         
