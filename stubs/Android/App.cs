@@ -235,12 +235,14 @@ namespace Android.App
 
         public void Notify(int id, Notification notification)
         {
+            bool onChannel;
             lock (channels)
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 26 && (notification.ChannelId == null || !channels.Contains(notification.ChannelId)))
-                {
-                    Android.Util.Log.Info("NotificationService", "No Channel found for channelId=" + notification.ChannelId);
-                    return;
-                }
+                onChannel = notification.ChannelId != null && channels.Contains(notification.ChannelId);
+            if ((int)Android.OS.Build.VERSION.SdkInt >= 26 && !onChannel)
+            {
+                Android.Util.Log.Info("NotificationService", "No Channel found for channelId=" + notification.ChannelId);
+                return;
+            }
             lock (Shown)
                 Shown[id] = notification;
             Console.WriteLine("[notification] " + notification.Title + ": " + notification.Text);
