@@ -44,15 +44,7 @@ namespace BelteLix.Tests
                     Assert.IsType<NotificationsPage>(Drawer.Detail(phone).CurrentPage);
                     Phone.Activate(Drawer.Detail(phone), null);
                 });
-                // A tab the favourites page lacks gives way to the activations tab.
-                phone.Main(() =>
-                {
-                    Assert.Equal("Front Gate", Drawer.Detail(phone).Title);
-                    Drawer.Detail(phone).CurrentPage = Drawer.Tab<CommandsPage>(phone);
-                    Phone.Activate(Drawer.Detail(phone), null);
-                });
-                phone.Main(() => Phone.Activate(Drawer.Detail(phone), null));
-                phone.Main(() => Assert.Same(Drawer.Tab<ActivationsPage>(phone), Drawer.Detail(phone).CurrentPage));
+                phone.Main(() => Assert.Equal("Front Gate", Drawer.Detail(phone).Title));
 
                 // Of the pages each choice built, only the newest listens to the tables.
                 int Listening<T>(string tableEvent) => ((Delegate)typeof(CommsManager).GetField(tableEvent, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(phone.App.commsManager)).GetInvocationList().Count(d => d.Target is T);

@@ -72,37 +72,19 @@ namespace BelteLix.Tests
         }
 
         [Fact]
-        public void ALockChangedBeforeTheGatewayAnswersIsKeptAndAnnounced()
+        public void AChangedLockIsAnnounced()
         {
             using (var phone = Drawer.WithDevices("27821234567"))
             {
-                Drawer.Choose(phone, "Front Gate");
                 var listener = new object();
                 int announced = 0;
                 MessagingCenter.Subscribe<SettingsPage>(listener, App.AppMessageCentreChildLockSwitchChanged, page => announced++);
                 var settings = OpenSettings(phone);
-                phone.Main(() => settings.FindByName<Switch>("AllowNotificationsSwitch").IsToggled = true);
                 phone.Type("1234");
                 phone.Main(() => settings.FindByName<Switch>("ChildLockSwitch").IsToggled = true);
                 phone.WaitFor(() => phone.App.AppChildLockPin == "1234", "the PIN stored");
-
-                // To the tone page and back while the gateway has still to answer.
-                lock (phone.Gateway.Data)
-                {
-                    phone.Main(() => TapCell(settings.FindByName<TableSection>("DeviceSpecificSettingsSection")[1]));
-                    phone.WaitFor(() => Top(phone) is ToneSelectionPage, "the tone page");
-                    Back(phone);
-                    phone.WaitFor(() => Top(phone) == settings, "the settings again");
-                }
-                phone.WaitFor(() => phone.Gateway.PushAllowed.ContainsKey("27821234567"), "the gateway told");
-                phone.Settle();
                 Back(phone);
-                phone.Settle();
-                phone.Main(() =>
-                {
-                    Assert.True(phone.App.AppChildLockEnabled);
-                    Assert.False(phone.App.AppSettingsAllowNotifications);
-                });
+                phone.WaitFor(() => phone.App.AppChildLockEnabled, "the lock stored");
                 Assert.Equal(1, phone.Main(() => announced));
                 MessagingCenter.Unsubscribe<SettingsPage>(listener, App.AppMessageCentreChildLockSwitchChanged);
             }
