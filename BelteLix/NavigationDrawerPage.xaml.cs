@@ -26,7 +26,7 @@ namespace BelteLix
             // it.
             List<int> deviceIds = new List<int>()
             {
-                -123
+                ActivationsPage.FAVOURITES_ID
             };
 
             foreach (Classes.Device device in devices)

@@ -227,9 +227,9 @@ namespace BelteLix
             // -1 means no device is selected: the title stays as it is and all tabs are kept.
             if (thisapp.AppSelectedDeviceId != -1)
             {
-                // -123 marks the favourites view. Device info and SMS commands apply only to a
+                // FAVOURITES_ID marks the favourites view. Device info and SMS commands apply only to a
                 // single device, so those tabs are removed.
-                if (thisapp.AppSelectedDeviceId == -123)
+                if (thisapp.AppSelectedDeviceId == ActivationsPage.FAVOURITES_ID)
                 {
                     this.Title = "Favourites";
                     this.Children.Remove(deviceStatusPage);

@@ -44,7 +44,7 @@ namespace BelteLix
             GetNotificationsFromDb(app.AppSelectedDeviceId);
             UpdateNotificationsUI();
 
-            // The value -123 means all devices; -1 makes GetNotificationsFromDb return early and
+            // FAVOURITES_ID means all devices; -1 makes GetNotificationsFromDb return early and
             // keep the previous Items.
             List<Device> devices = null;
             bool updated = false;
@@ -66,7 +66,7 @@ namespace BelteLix
                 DbManager.UpdateNotifications(Items);
                 UpdateNotificationsUI();
             }
-            if (app.AppSelectedDeviceId != -123)
+            if (app.AppSelectedDeviceId != ActivationsPage.FAVOURITES_ID)
             {
                 devices = DbManager.GetDevices(-1, null, null, app.AppSelectedDeviceId);
                 // -1 selects no device, and the lookup then returns them all.
@@ -171,7 +171,7 @@ namespace BelteLix
             if (deviceId == -1) return;
             List<Notification> notifications = null;
 
-            if (deviceId == -123)
+            if (deviceId == ActivationsPage.FAVOURITES_ID)
             {
                 notifications = DbManager.GetNotifications(-1, -1, null, null, null);
             }

@@ -147,9 +147,9 @@ namespace BelteLix
 		{
 			List<Classes.Device> devices = dbManager.GetDevices (-1, null, null, -1);
 			int selectedDeviceIndex = (Application.Current as App).AppSelectedDeviceId;
-			// A selected id of -123 counts as no device. The cells are still added but disabled,
+			// The favourites id counts as no device. The cells are still added but disabled,
 			// which keeps the section layout the same.
-			if (devices.Count > 0 && selectedDeviceIndex != -123) {
+			if (devices.Count > 0 && selectedDeviceIndex != ActivationsPage.FAVOURITES_ID) {
 				AddCustomNotificationsToUI (true);
 				AddTextToSpeechToUI (true);
 			} else {

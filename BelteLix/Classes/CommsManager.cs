@@ -469,7 +469,7 @@ namespace BelteLix.Classes {
 
 		public async Task<bool> RequestDeviceInfoInBackground(int deviceId) {
 			var app = Application.Current as App;
-			if (app.AppSelectedDeviceId == -123) {
+			if (app.AppSelectedDeviceId == ActivationsPage.FAVOURITES_ID) {
 				return false;
 			}
             List<Device> deviceList = DbManager.GetDevices (-1, null, null, deviceId);
