@@ -247,7 +247,7 @@ namespace BelteLix{
             if (deviceId == FAVOURITES_ID){
                 // On the favourites page only flagged activations are loaded, from every device.
                 // The full device list is kept for the permission version check.
-                temp = DbManager.GetActivations(-1, -1, -1, 1, false);
+                temp = DbManager.GetActivations(-1, -1, -1, Activation.ON, false);
                 DeviceListFavouritesPage = DbManager.GetDevices(-1, null, null, -1);
             }else{
                 temp = DbManager.GetActivations(-1, -1, deviceId, -1, false);

@@ -1161,7 +1161,7 @@ namespace BelteLix.Classes {
 					tempActivationTwo.IOName = activationsConfigurationObject.DeviceConfigs [0].IOConfigs [j].IOName;
 					tempActivationTwo.IOCustomName = activationsConfigurationObject.DeviceConfigs [0].IOConfigs [j].IOName;
 					tempActivationTwo.FK_DeviceId = deviceId;
-					tempActivationTwo.FavouritesFlag = 0;
+					tempActivationTwo.FavouritesFlag = Activation.OFF;
 					tempActivationTwo.ButtonBackgroundColour = "ForestGreen";
 					tempActivationTwo.ToBeDeleted = false;
 					tempActivationTwo.IODirection = activationsConfigurationObject.DeviceConfigs [0].IOConfigs [j].IODirection;
@@ -1175,7 +1175,7 @@ namespace BelteLix.Classes {
 					tempActivationTwo.ImageCustomSource = GetImageSourceFromId (activationsConfigurationObject.DeviceConfigs [0].IOConfigs [j].ButtonImageId);
 					tempActivationTwo.StateNameVisible = activationsConfigurationObject.DeviceConfigs [0].IOConfigs [j].StateNameVisible;
 
-					if (tempActivationTwo.IODirection == 1) {
+					if (tempActivationTwo.IODirection == Activation.IODIRECTION_INPUT) {
 						if (tempActivationTwo.CustomOnStateColour == "#b2ffb2") {
 							tempActivationTwo.CustomOnStateColour = "#FF228B22";
 						}
@@ -1441,7 +1441,7 @@ namespace BelteLix.Classes {
 						tempActivation.IOName = activationsConfigurationObject.DeviceConfigs [i].IOConfigs [j].IOName;
 						tempActivation.IOCustomName = activationsConfigurationObject.DeviceConfigs [i].IOConfigs [j].IOName;
 						tempActivation.FK_DeviceId = specifiedDevice.DeviceId;
-						tempActivation.FavouritesFlag = 0;
+						tempActivation.FavouritesFlag = Activation.OFF;
 						tempActivation.ButtonBackgroundColour = "ForestGreen";
 						tempActivation.ToBeDeleted = false;
 						tempActivation.IODirection = activationsConfigurationObject.DeviceConfigs [i].IOConfigs [j].IODirection;
@@ -1455,7 +1455,7 @@ namespace BelteLix.Classes {
 						tempActivation.ImageCustomSource = GetImageSourceFromId (activationsConfigurationObject.DeviceConfigs [i].IOConfigs [j].ButtonImageId);
 						tempActivation.StateNameVisible = activationsConfigurationObject.DeviceConfigs [i].IOConfigs [j].StateNameVisible;
 
-						if (tempActivation.IODirection == 1) {
+						if (tempActivation.IODirection == Activation.IODIRECTION_INPUT) {
 							if (tempActivation.CustomOnStateColour == "#b2ffb2") {
 								tempActivation.CustomOnStateColour = "#FF228B22";
 							}
