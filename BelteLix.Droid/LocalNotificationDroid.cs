@@ -2,6 +2,7 @@ using System;
 using Android.App;
 using Android.Content;
 using Android.Media;
+using Android.OS;
 using BelteLix;
 using BelteLix.Droid;
 using Xamarin.Forms;
@@ -31,7 +32,7 @@ namespace BelteLix.Droid
                 .SetWhen(new DateTimeOffset(time).ToUnixTimeMilliseconds());
             // From API 26 a notification is posted only on a channel: the events channel that
             // MainActivity creates.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 notificationBuilder.SetChannelId("com.samplevendor.xamarinapp.event");
             }

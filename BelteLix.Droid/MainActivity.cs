@@ -40,7 +40,7 @@ namespace BelteLix.Droid
 
             // Notification channels exist only from API 26, so earlier releases skip creating
             // them.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 26)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
                 InitialiseNotificationChannels();
             }

@@ -18,7 +18,7 @@ namespace BelteLix.Droid.Persistence
         {
             PowerManager pm = (PowerManager) Application.Context.GetSystemService(Android.Content.Context.PowerService);
             string packageName = Application.Context.PackageName;
-            if ((int)Build.VERSION.SdkInt >= 23)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 try
                 {
@@ -45,7 +45,7 @@ namespace BelteLix.Droid.Persistence
         {
                 PowerManager pm = (PowerManager)Application.Context.GetSystemService(Android.Content.Context.PowerService);
                 string packageName = Application.Context.PackageName;
-                if ((int)Build.VERSION.SdkInt >= 23)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                 {
                     try
                     {

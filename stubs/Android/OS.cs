@@ -13,6 +13,8 @@ namespace Android.OS
     public enum BuildVersionCodes
     {
         Lollipop = 21,
+        M = 23,
+        O = 26,
         Tiramisu = 33
     }
 
