@@ -409,7 +409,7 @@ namespace BelteLix{
             int posX = 0;
 
             for (int i = 0; i < ActivationButtonsList.Count; i++) {
-                grid.Children.Add((AbsoluteLayout)ActivationButtonsList[i].GetButtonLayout(), posX, posY);
+                grid.Children.Add(ActivationButtonsList[i].GetButtonLayout(), posX, posY);
                 // Adds a new row each time a pair is complete. Four buttons therefore fill rows 0
                 // and 1 and leave an empty third row, while three buttons use two rows.
                 posX = (posX + 1) % 2;
@@ -431,7 +431,7 @@ namespace BelteLix{
             };
 
             for (int i = 0; i < InputCellsList.Count; i++) {
-                inputCell.Children.Add((StackLayout)InputCellsList[i].GetInputLayout());
+                inputCell.Children.Add(InputCellsList[i].GetInputLayout());
             }
 
             inputCellStackLayout.Children.Add(inputCell);
@@ -837,7 +837,6 @@ namespace BelteLix{
                         });
                         if (nameResult.Ok) {
                             InputCellsList[selectedInputCellIndex].IOName = nameResult.Text;
-                            InputCellsList[selectedInputCellIndex].IOName = nameResult.Text;
                             ActivationsList[selectedInputIndex].IOCustomName = nameResult.Text;
                             DbManager.UpdateActivation(ActivationsList[selectedInputIndex]);
                         }
@@ -892,7 +891,6 @@ namespace BelteLix{
                             Placeholder = "Name"
                         });
                         if (nameResult.Ok) {
-                            InputCellsList[selectedInputCellIndex].IOName = nameResult.Text;
                             InputCellsList[selectedInputCellIndex].IOName = nameResult.Text;
                             ActivationsList[selectedInputIndex].IOCustomName = nameResult.Text;
                             DbManager.UpdateActivation(ActivationsList[selectedInputIndex]);

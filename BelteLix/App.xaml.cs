@@ -73,7 +73,6 @@ namespace BelteLix
                     // first start after the key changes.
                     IsAppNewVersion = false;
                     DisplayWhatsNewPopUp = false;
-                    var databaseManager = new DatabaseManager();
 
                     //Download config because of new update might have different config
                     commsManager.RequestConfigsFromServer();
@@ -127,7 +126,7 @@ namespace BelteLix
 
         protected override void OnStart()
         {
-            (Current as App).AppMsgCount = 0;
+            AppMsgCount = 0;
             // The counter and shown notifications are reset on both start and resume.
             DependencyService.Get<IClearNotf>().ClearAllNot();
             RefreshConfigsIfRequired();
@@ -157,7 +156,7 @@ namespace BelteLix
 
         protected override void OnResume()
         {
-            (Current as App).AppMsgCount = 0;
+            AppMsgCount = 0;
             DependencyService.Get<IClearNotf>().ClearAllNot();
             RefreshConfigsIfRequired();
         }
@@ -210,7 +209,7 @@ namespace BelteLix
             get
             {
                 if (Properties.ContainsKey(AppChildLockPinKey))
-                    return Properties[AppChildLockPinKey].ToString() as string;
+                    return Properties[AppChildLockPinKey].ToString();
                 else
                     return "";
             }
@@ -310,7 +309,7 @@ namespace BelteLix
             get
             {
                 if (Properties.ContainsKey(AppAskForBatteryOptimizationKey))
-                    return Properties[AppAskForBatteryOptimizationKey].ToString() as string;
+                    return Properties[AppAskForBatteryOptimizationKey].ToString();
                 else
                     return "Yes";
             }
@@ -337,7 +336,7 @@ namespace BelteLix
             get
             {
                 if (Properties.ContainsKey(AppPhoneNumberKey))
-                    return Properties[AppPhoneNumberKey].ToString() as string;
+                    return Properties[AppPhoneNumberKey].ToString();
                 else
                     return "";
             }
@@ -349,7 +348,7 @@ namespace BelteLix
             get
             {
                 if (Properties.ContainsKey(AppServerSelectionKey))
-                    return Properties[AppServerSelectionKey].ToString() as string;
+                    return Properties[AppServerSelectionKey].ToString();
                 else
                     return "";
             }
@@ -379,7 +378,7 @@ namespace BelteLix
             get
             {
                 if (Properties.ContainsKey(AppOneSignalPlayerIdKey))
-                    return Properties[AppOneSignalPlayerIdKey].ToString() as string;
+                    return Properties[AppOneSignalPlayerIdKey].ToString();
                 else
                     return ONESIGNAL_PLAYER_ID_UNAVAILABLE;
             }

@@ -148,8 +148,6 @@ namespace BelteLix
         /// </summary>
         private async void AskForBatteryOptimization()
         {
-            var currentapp = Application.Current;
-
             if ((Device.RuntimePlatform == "Android"))
             {
                 try

@@ -159,7 +159,7 @@ namespace BelteLix
             // Clearing every tick first keeps at most one entry selected after each tap.
             foreach (var item in Items)
             {
-                (item as ToneContainer).IsSelected = false;
+                item.IsSelected = false;
             }
 
             selectedToneContainer.IsSelected = true;

@@ -364,9 +364,7 @@ namespace BelteLix.Classes {
                 return false;
             }
 
-            int deviceType = deviceList[0].DeviceId;
-
-			string deviceIdEncoded = EncodeUrl (deviceType.ToString ());
+			string deviceIdEncoded = EncodeUrl (deviceList[0].DeviceId.ToString ());
             string phoneNumberEncoded = EncodeUrl(app.AppPhoneNumber);
 			string requestInfoCmdEncoded = EncodeUrl (1.ToString());
 
@@ -478,9 +476,7 @@ namespace BelteLix.Classes {
                 return false;
             }
 
-            int deviceType = deviceList[0].DeviceId;
-
-			string deviceIdEncoded = EncodeUrl (deviceType.ToString ());
+			string deviceIdEncoded = EncodeUrl (deviceList[0].DeviceId.ToString ());
             string phoneNumberEncoded = EncodeUrl(app.AppPhoneNumber);
 			string requestInfoCmdEncoded = EncodeUrl (1.ToString());
 
@@ -548,8 +544,6 @@ namespace BelteLix.Classes {
         }
 
 		public async Task<bool> RequestIOStatus(int deviceId) {
-			var app = Application.Current as App;
-
             string url = null;
 
 			string deviceIdEncoded = EncodeUrl (deviceId.ToString ());
@@ -996,7 +990,7 @@ namespace BelteLix.Classes {
 			default:
 				break;
 			}
-			ActivationsConfiguration.RootObject activationsConfiguration = null;
+			ActivationsConfiguration.RootObject activationsConfigurationObject = null;
             string result = null;
 
             try {
@@ -1079,7 +1073,7 @@ namespace BelteLix.Classes {
 
 			//parse the string value received into a deserialised class
 			try {
-				activationsConfiguration = Newtonsoft.Json.JsonConvert.DeserializeObject<ActivationsConfiguration.RootObject>(result, new JsonSerializerSettings {
+				activationsConfigurationObject = Newtonsoft.Json.JsonConvert.DeserializeObject<ActivationsConfiguration.RootObject>(result, new JsonSerializerSettings {
 					NullValueHandling = NullValueHandling.Ignore
 				});
 			}
@@ -1088,8 +1082,6 @@ namespace BelteLix.Classes {
 				SetRequestingConfigFlag (false);
 				return;
 			}
-
-			var activationsConfigurationObject = activationsConfiguration;
 
 			int configObjectCount = activationsConfigurationObject.DeviceCount;
 
@@ -1215,8 +1207,8 @@ namespace BelteLix.Classes {
             string phoneNumberEncoded = EncodeUrl(app.AppPhoneNumber);
 			string oneSignalIdEncoded = EncodeUrl(app.AppOneSignalPlayerId);
 
-			int configsObject = -1;
-			string deviceIdEncoded = EncodeUrl (((int)configsObject).ToString());
+			int deviceId = -1;
+			string deviceIdEncoded = EncodeUrl (deviceId.ToString());
 			
 			string RequestConfigsUrl = GetServerUrl()+"/api/AppConfEn?data=" + deviceIdEncoded + "|" +
 				phoneNumberEncoded + "|" + oneSignalIdEncoded;
@@ -1234,7 +1226,7 @@ namespace BelteLix.Classes {
 			default:
 				break;
 			}
-			ActivationsConfiguration.RootObject activationsConfiguration = null;
+			ActivationsConfiguration.RootObject activationsConfigurationObject = null;
             string result = null;
 
             try {
@@ -1313,7 +1305,7 @@ namespace BelteLix.Classes {
 
 			//parse the string value received into a deserialised class
 			try {
-				activationsConfiguration = Newtonsoft.Json.JsonConvert.DeserializeObject<ActivationsConfiguration.RootObject>(result, new JsonSerializerSettings {
+				activationsConfigurationObject = Newtonsoft.Json.JsonConvert.DeserializeObject<ActivationsConfiguration.RootObject>(result, new JsonSerializerSettings {
 					NullValueHandling = NullValueHandling.Ignore
 				});
 			}
@@ -1322,8 +1314,6 @@ namespace BelteLix.Classes {
 				SetRequestingConfigFlag (false);
 				return;
 			}
-
-			var activationsConfigurationObject = activationsConfiguration;
 
 			int configObjectCount = activationsConfigurationObject.DeviceCount;
 

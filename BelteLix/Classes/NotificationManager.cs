@@ -77,8 +77,7 @@ namespace BelteLix.Classes
         {
             var app = Application.Current as App;
 
-            // n is unused. The post-increment still advances the app-wide count.
-            int n = app.AppMsgCount++;
+            app.AppMsgCount++;
 
             qt.Enqueue(osNotification.androidNotificationId);
 
