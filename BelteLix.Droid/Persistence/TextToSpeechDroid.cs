@@ -43,12 +43,11 @@ namespace BelteLix.Droid.Persistence
                 // overload.
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                 {
-                    var strBundelParams =null as Bundle;
-                    speaker.Speak(toSpeak, QueueMode.Flush, strBundelParams, null);
+                    speaker.Speak(toSpeak, QueueMode.Flush, null, null);
                 }
                 else
                 {
-                    speaker.Speak(toSpeak, QueueMode.Flush, null as System.Collections.Generic.IDictionary<string, string>);
+                    speaker.Speak(toSpeak, QueueMode.Flush, null);
                 }
             }
         }
@@ -65,19 +64,18 @@ namespace BelteLix.Droid.Persistence
 
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                 {
-                    var strBundelParams =null as Bundle;
-                    speaker.Speak(OnInitToSpeak, QueueMode.Flush, strBundelParams, null);
+                    speaker.Speak(OnInitToSpeak, QueueMode.Flush, null, null);
                     // A Speak call made during initialization sets toSpeak; Flush then replaces
                     // the first text with this newer one.
                     if(toSpeak != null)
-                        speaker.Speak(toSpeak, QueueMode.Flush, strBundelParams, null);
+                        speaker.Speak(toSpeak, QueueMode.Flush, null, null);
 
                 }
                 else
                 {
-                    speaker.Speak(OnInitToSpeak, QueueMode.Flush, null as System.Collections.Generic.IDictionary<string, string>);
+                    speaker.Speak(OnInitToSpeak, QueueMode.Flush, null);
                     if (toSpeak != null)
-                        speaker.Speak(toSpeak, QueueMode.Flush, null as System.Collections.Generic.IDictionary<string, string>);
+                        speaker.Speak(toSpeak, QueueMode.Flush, null);
 
                 }
             }
