@@ -94,9 +94,9 @@ namespace BelteLix
 		}
 		private void Reset_Button_Clicked (object sender, EventArgs e)
 		{
-			foreach (DeviceContainer bloo in Items) {
-				bloo.HasBeenSet = false;
-				bloo.DeviceOrder = null;
+			foreach (DeviceContainer deviceContainer in Items) {
+				deviceContainer.HasBeenSet = false;
+				deviceContainer.DeviceOrder = null;
 				// OrderCount goes back to 1 so the next tap starts numbering afresh.
 				OrderCount = 1;
 			}

@@ -26,12 +26,12 @@ namespace BelteLix
 			// subscribed to each event.
 			if (SubscribedPage != null) {
 				app.notificationManager.IOStatusNotificationReceived -= SubscribedPage.OnIOStatusNotificationReceived;
-				app.notificationManager.AirtimeNotifcationReceived -= SubscribedPage.OnAirtimeNotificationReceived;
+				app.notificationManager.AirtimeNotificationReceived -= SubscribedPage.OnAirtimeNotificationReceived;
 				app.commsManager.DeviceStatusReady -= SubscribedPage.OnDeviceStatusReady;
 			}
 			SubscribedPage = this;
 			app.notificationManager.IOStatusNotificationReceived += OnIOStatusNotificationReceived;
-			app.notificationManager.AirtimeNotifcationReceived += OnAirtimeNotificationReceived;
+			app.notificationManager.AirtimeNotificationReceived += OnAirtimeNotificationReceived;
 			app.commsManager.DeviceStatusReady += OnDeviceStatusReady;
 			// If no device matches the selected id, isAdmin stays 0, so the form is left in place
 			// but OnAppearing sends no info request.

@@ -146,10 +146,10 @@ namespace BelteLix
 		void AddDeviceSpecificComponentsToUIAndroid ()
 		{
 			List<Classes.Device> devices = dbManager.GetDevices (-1, null, null, -1);
-			int selectedDeviceIndex = (Application.Current as App).AppSelectedDeviceId;
+			int selectedDeviceId = (Application.Current as App).AppSelectedDeviceId;
 			// The favourites id counts as no device. The cells are still added but disabled,
 			// which keeps the section layout the same.
-			if (devices.Count > 0 && selectedDeviceIndex != ActivationsPage.FAVOURITES_ID) {
+			if (devices.Count > 0 && selectedDeviceId != ActivationsPage.FAVOURITES_ID) {
 				AddCustomNotificationsToUI (true);
 				AddTextToSpeechToUI (true);
 			} else {
@@ -234,12 +234,12 @@ namespace BelteLix
 			Choices [0] = "SA Server";
 			Choices [1] = "Aus Server";
 			Choices [2] = "QA Server";
-			var PromptResult = await DisplayActionSheet("Servers", "Cancel", null, Choices);
+			var SelectedServer = await DisplayActionSheet("Servers", "Cancel", null, Choices);
 			// Cancel returns "Cancel", and dismissing may return null. Only the three listed names
 			// are stored.
-			if (PromptResult == "SA Server" || PromptResult == "Aus Server" || PromptResult == "QA Server") {
-				app.AppServerSelection = PromptResult;
-				SelectedServerLabel.Text = PromptResult;
+			if (SelectedServer == "SA Server" || SelectedServer == "Aus Server" || SelectedServer == "QA Server") {
+				app.AppServerSelection = SelectedServer;
+				SelectedServerLabel.Text = SelectedServer;
 			}
 		}
 

@@ -34,10 +34,10 @@ namespace BelteLix.Classes
                 handler(this, EventArgs.Empty);
         }
 
-        public event EventHandler AirtimeNotifcationReceived;
+        public event EventHandler AirtimeNotificationReceived;
         protected virtual void RaiseAirtimeNotificationReceived()
         {
-            EventHandler handler = AirtimeNotifcationReceived;
+            EventHandler handler = AirtimeNotificationReceived;
 
             if (handler != null)
                 handler(this, EventArgs.Empty);
@@ -71,7 +71,7 @@ namespace BelteLix.Classes
         /// Static, so it is shared by all instances. It holds Android notification ids so only the
         /// most recent ones stay visible.
         /// </summary>
-        static private Queue<int> qt = new Queue<int>();
+        static private Queue<int> shownNotificationIds = new Queue<int>();
 
         public void ProcessNotification(OSNotification osNotification)
         {
@@ -79,12 +79,12 @@ namespace BelteLix.Classes
 
             app.AppMsgCount++;
 
-            qt.Enqueue(osNotification.androidNotificationId);
+            shownNotificationIds.Enqueue(osNotification.androidNotificationId);
 
             // From the third message on, each new alert clears the oldest queued one, leaving
             // about two visible.
             if (app.AppMsgCount > 2)
-                DependencyService.Get<IClearNotf>().ClearNot(qt.Dequeue());
+                DependencyService.Get<IClearNotf>().ClearNot(shownNotificationIds.Dequeue());
 
             Dictionary<string,Object> additionalData = osNotification.payload.additionalData;
 
