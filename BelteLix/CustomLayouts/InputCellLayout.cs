@@ -107,11 +107,6 @@ namespace BelteLix.CustomLayouts {
                 WidthRequest = 35,
             };
 
-            StackLayout nameStackLayout = new StackLayout {
-                HorizontalOptions = LayoutOptions.StartAndExpand,
-                VerticalOptions = LayoutOptions.CenterAndExpand
-            };
-
             this.InputNameLabel = new Label {
                 Text = IOName,
                 FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
@@ -136,13 +131,6 @@ namespace BelteLix.CustomLayouts {
                 HorizontalOptions = LayoutOptions.StartAndExpand,
                 VerticalOptions = LayoutOptions.Center,
                 FontAttributes = FontAttributes.Italic
-            };
-
-            StackLayout deviceNameStackLayout = new StackLayout {
-                Orientation = StackOrientation.Vertical,
-                HorizontalOptions = LayoutOptions.StartAndExpand,
-                VerticalOptions = LayoutOptions.Center,
-                BackgroundColor = Color.LightGreen
             };
 
             this.MainLayout = new MR.Gestures.StackLayout() {
